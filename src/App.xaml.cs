@@ -86,7 +86,7 @@ namespace home_file_manager
                     Settings.Default.NetSparklePublicKey,
                     "NetSparkle_Ed25519.pub"))
             {
-                UIFactory = new NetSparkleUIFactory(IconUtilities.ToImageSource(new System.Drawing.Icon(Properties.Resources.AppIcon, 256, 256)))
+                UIFactory = new NetSparkleUIFactory(IconUtilities.ToImageSource(new System.Drawing.Icon(home_file_manager.Properties.Resources.AppIcon, 256, 256)))
                 {
                     HideSkipButton = true
                 },

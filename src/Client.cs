@@ -246,7 +246,7 @@ namespace home_file_manager
 
         public async Task Put(string path, string inputPath)
         {
-            var  info = new FileInfo(inputPath);
+            var  info = new System.IO.FileInfo(inputPath);
             // The size check runs before any connection so oversized files never start uploading.
             if (info.Length > Settings.Default.MaxUploadFileSize)
             {
@@ -637,19 +637,19 @@ namespace home_file_manager
             });
         }
 
-        public async Task ApiPutInfo(string type, string path, System.Collections.Generic.IDictionary<string, object> form)
+        public async Task ApiPutInfo(string type, string path, System.Collections.Generic.Dictionary<string, object> form)
         {
             path = Regex.Replace(path, "^/docs", "");
             await ApiPut($"{_baseUri}/api/v1/repository/0/{type}/path{FileSystemUtil.EncodeUri(path)}", form);
         }
 
-        public async Task ApiPutPermission(string type, string path, string roleUserType, string roleUserId, System.Collections.Generic.IDictionary<string, object> form)
+        public async Task ApiPutPermission(string type, string path, string roleUserType, string roleUserId, System.Collections.Generic.Dictionary<string, object> form)
         {
             path = Regex.Replace(path, "^/docs", "");
             await ApiPut($"{_baseUri}/api/v1/repository/0/{type}/path{FileSystemUtil.EncodeUri(path)}/:permission/{roleUserType}/{roleUserId}", form);
         }
 
-        public async Task ApiPutNotification(string type, string path, string roleUserType, string roleUserId, System.Collections.Generic.IDictionary<string, object> form)
+        public async Task ApiPutNotification(string type, string path, string roleUserType, string roleUserId, System.Collections.Generic.Dictionary<string, object> form)
         {
             path = Regex.Replace(path, "^/docs", "");
             await ApiPut($"{_baseUri}/api/v1/repository/0/{type}/path{FileSystemUtil.EncodeUri(path)}/:notification/{roleUserType}/{roleUserId}", form);

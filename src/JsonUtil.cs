@@ -51,11 +51,11 @@ namespace home_file_manager
         /// Throws KeyNotFoundException on a missing key; check IsNullOrNotFound first for optional
         /// fields.
         /// </summary>
-        public static T Get<T>(Dictionary<string, object> json, string key)
+        public static T Get<T>(this Dictionary<string, object> json, string key)
         {
             return Conv<T>(json[key]);
         }
-        public static System.Collections.ArrayList GetArray(Dictionary<string, object> json, string key)
+        public static System.Collections.ArrayList GetArray(this Dictionary<string, object> json, string key)
         {
             return ConvToArray(json[key]);
         }

@@ -1,8 +1,5 @@
-using home_file_manager.Cloud;
-using home_file_manager.Core;
-using home_file_manager.FileSystem;
+using NLog;
 using home_file_manager.Properties;
-using home_file_manager.Util;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,7 +1,4 @@
-using home_file_manager.Helpers;
-using home_file_manager.LogHelper;
-using home_file_manager.Models;
-using home_file_manager.ViewModels;
+using NLog;
 using System;
 using System.Collections.Generic;
 using System.Linq;

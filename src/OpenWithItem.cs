@@ -142,7 +142,7 @@ namespace home_file_manager
                     }
 
                     var hIcon = phiconLarge[0];
-                    var bs = Imaging.CreateBitmapSourceFromHIcon(hIcon, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                    var bs = Imaging.CreateBitmapSourceFromHIcon((IntPtr)hIcon, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
                     bs.Freeze();
                     User32.DestroyIcon(hIcon);
                     return bs;

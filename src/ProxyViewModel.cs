@@ -5,15 +5,6 @@ using System.Windows;
 
 namespace home_file_manager
 {
-    /// <summary>
-    /// The member names double as the strings stored and sent by SetProxyType and GetProxyType.
-    /// </summary>
-    public enum ProxyTypeEnum
-    {
-        SystemProxy,
-        ManualProxy,
-    }
-
     public class ProxyViewModel : System.ComponentModel.INotifyPropertyChanged
     {
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
