@@ -302,6 +302,7 @@ public class FileSystemObserver
                 if (drive == null)
                 {
                     // The drive is not available yet; the item is resolved again on a later tick.
+                    this._timerSemaphore.Release();
                     return;
                 }
                 // Takes the last path segment as the name, ignoring trailing slashes, e.g.
@@ -310,6 +311,7 @@ public class FileSystemObserver
                 this._item = new FileSystemItem(drive, "file", this._itemPath, match.Success ? match.Groups[1].Value : this._itemPath);
                 if (this._item == null)
                 {
+                    this._timerSemaphore.Release();
                     return;
                 }
                 FileSystemObserver._logger.ForDebugEvent()
@@ -322,8 +324,8 @@ public class FileSystemObserver
             FileSystemObserver._logger.ForWarnEvent()
                 .Exception(ex)
                 .Log();
-            // This return happens before the second try, so the semaphore is never released and
-            // every later tick is skipped.
+            // The slot is released before returning, so the next tick tries again.
+            this._timerSemaphore.Release();
             return;
         }
         try

@@ -1271,9 +1271,8 @@ namespace home_file_manager
 
         private TreeItem FindDriveTreeItem(FileSystemDrive drive)
         {
-            // First throws when no drive tree item matches, so the null checks in the callers
-            // never see null.
-            return TreeItems.First(treeItem => treeItem.Item.Drive == drive);
+            // Null when no drive tree item matches, e.g. a favourite on a drive not connected.
+            return TreeItems.FirstOrDefault(treeItem => treeItem.Item.Drive == drive);
         }
 
         private async Task<TreeItem.FindResult> FindTreeItem(FileSystemItem item, bool forceReopen)
@@ -1741,6 +1740,37 @@ namespace home_file_manager
             foreach (var file in Directory.EnumerateFiles(Environment.GetFolderPath(Environment.SpecialFolder.SendTo)))
             {
                 _logger.ForDebugEvent().Message("{file}", file).Log();
+                var menuItem = new MenuItem() { Header = Path.GetFileNameWithoutExtension(file), Tag = file };
+                SetMenuItemIcon(menuItem, "file", file, 16);
+                menuItem.Click += SendToMenuItem_Click;
+                parentMenuItem.Items.Add(menuItem);
+            }
+        }
+
+        /// <summary>
+        /// Hands the selected local items to the SendTo entry, which the shell starts with their
+        /// paths as arguments.
+        /// </summary>
+        private void SendToMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is MenuItem { Tag: string target } && OwnerWindow is MainWindow mw)
+            {
+                var paths = mw.ListView.SelectedItems.OfType<ListItem>()
+                    .Where(listItem => listItem.Item.Drive.Type == "local")
+                    .Select(listItem => $"\"{listItem.Item.Path}\"")
+                    .ToList();
+                if (paths.Count == 0)
+                {
+                    return;
+                }
+                try
+                {
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target, string.Join(" ", paths)) { UseShellExecute = true });
+                }
+                catch (Exception ex)
+                {
+                    Router.Send(new ErrorMessage("送るの実行でエラーが発生しました。" + ex.Message));
+                }
             }
         }
 
