@@ -19,8 +19,9 @@ public partial class RoleUserTreeWindow : Window
 
     private async void TreeViewItem_Expanded(object sender, RoutedEventArgs e)
     {
-        // The event bubbles through the parent items, so only the item that was expanded loads.
-        if (e.OriginalSource is TreeViewItem { DataContext: RoleUserItem item })
+        // Handled, so the event does not reach the parent items' handlers as well.
+        e.Handled = true;
+        if (sender is TreeViewItem { DataContext: RoleUserItem item })
         {
             await item.OnExpanded();
         }
