@@ -22,7 +22,12 @@ var usersPath = options.GetValueOrDefault("users", Path.Combine(AppContext.BaseD
 var staticPath = Path.Combine(AppContext.BaseDirectory, "wwwroot");
 
 var builder = WebApplication.CreateSlimBuilder();
-builder.WebHost.UseKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port));
+builder.WebHost.UseKestrel(kestrel =>
+{
+    kestrel.Listen(IPAddress.Loopback, port);
+    // Uploads are limited by the program's MaxUploadFileSize, not by the server.
+    kestrel.Limits.MaxRequestBodySize = null;
+});
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 var server = new Server(new Accounts(usersPath), new Store(dataPath), staticPath, options.GetValueOrDefault("auth-as"));
