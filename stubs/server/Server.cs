@@ -220,7 +220,7 @@ public class Server
         meta.Modified = DateTime.UtcNow;
         if (!meta.RevisionControlled)
         {
-            meta.Revisions.RemoveAll(revision => true);
+            meta.Revisions.Clear();
         }
         meta.Revisions.Add(new Revision
         {
@@ -524,6 +524,10 @@ public class Server
 
     private async Task SetGrantAsync(HttpContext context, Dictionary<string, List<Grant>> grants, string path, string type, string id, string[] flags)
     {
+        if (context.Request.Method != "PUT" && context.Request.Method != "DELETE")
+        {
+            throw new ServerError(StatusCodes.Status405MethodNotAllowed);
+        }
         if (type == "role" ? _accounts.FindRole(id) == null : type != "user" || _accounts.FindUser(id) == null)
         {
             throw new ServerError(StatusCodes.Status404NotFound);
@@ -537,10 +541,6 @@ public class Server
                 throw new ServerError(StatusCodes.Status404NotFound);
             }
             return;
-        }
-        if (context.Request.Method != "PUT")
-        {
-            throw new ServerError(StatusCodes.Status405MethodNotAllowed);
         }
         var form = await context.Request.ReadFormAsync();
         list.Add(new Grant { Type = type, Id = id, Flags = flags.ToDictionary(flag => flag, flag => bool.TryParse(form[flag], out var value) && value) });
