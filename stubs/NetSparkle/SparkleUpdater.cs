@@ -138,8 +138,10 @@ namespace NetSparkleUpdater
             {
                 using var client = new HttpClient();
                 var items = AppCastItem.Parse(await client.GetStringAsync(AppCastUrl))
-                    .Where(item => System.Version.TryParse(item.Version, out var version) && version > CurrentVersion)
-                    .OrderByDescending(item => System.Version.Parse(item.Version))
+                    .Select(item => (Item: item, Version: System.Version.TryParse(item.Version, out var version) ? version : null))
+                    .Where(pair => pair.Version != null && pair.Version > CurrentVersion)
+                    .OrderByDescending(pair => pair.Version)
+                    .Select(pair => pair.Item)
                     .ToList();
                 Log("{0}: {1} newer than {2}", AppCastUrl, items.Count, CurrentVersion);
                 return items;
