@@ -1466,11 +1466,11 @@ namespace home_file_manager
             return ShareCanExecuteImpl(parameter) != null;
         }
 
-        public ICommand SelectAllCommand { get; private set; }
+        public ICommand SelectAllCommand;
 
-        public ICommand ClearSelectionCommand { get; private set; }
+        public ICommand ClearSelectionCommand;
 
-        public ICommand InvertSelectionCommand { get; private set; }
+        public ICommand InvertSelectionCommand;
 
         /// <summary>
         /// Returns a completed task so the synchronous UI call fits the async command signature.
