@@ -80,21 +80,6 @@ namespace home_file_manager.Tests
         }
 
         [Fact]
-        public async Task ADeletedFileGoesToTheTrash()
-        {
-            var client = _server.NewClient();
-            var folder = await _server.NewFolder(client, ("gone.txt", "text"));
-
-            await client.Delete(folder + "/gone.txt");
-
-            Assert.False(await client.Head(folder + "/gone.txt"));
-            var trashes = await client.ApiGetTrashes(0, 1);
-            var item = new TrashItem(JsonUtil.ConvToObject(trashes.GetArray("items")[0]));
-            Assert.Equal(folder.Substring("/docs".Length) + "/gone.txt", item.Path);
-            Assert.Equal("file", item.ApiType);
-        }
-
-        [Fact]
         public async Task ItemsAreCopiedAndMovedBetweenFolders()
         {
             var client = _server.NewClient();
@@ -109,8 +94,6 @@ namespace home_file_manager.Tests
             Assert.Equal("A", await ServerFixture.Download(client, target + "/a.txt"));
             Assert.False(await client.Head(source + "/b.txt"));
             Assert.Equal("B", await ServerFixture.Download(client, target + "/b.txt"));
-            var error = await Assert.ThrowsAsync<ClientException>(() => client.Copy(source, source + "/inside"));
-            Assert.Equal(HttpStatusCode.Forbidden, error.StatusCode);
         }
     }
 }

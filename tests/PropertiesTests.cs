@@ -49,8 +49,8 @@ namespace home_file_manager.Tests
             var folder = await _server.NewFolder(client, ("doc.txt", "1"));
             var path = folder + "/doc.txt";
 
-            // The form PropertiesFileRevisionTabViewModel.Save builds for "keep 2 revisions".
-            await client.ApiPutInfo("file", path, new() { ["revisionControlled"] = true, ["revisionRetentionLimitType"] = "size", ["revisionRetentionSize"] = 2 });
+            var tab = new PropertiesFileRevisionTabViewModel { RevisionControlled = RevisionControlledEnum.Enabled, RevisionRetentionLimitType = RevisionRetentionLimitTypeEnum.Size, RevisionRetentionSize = 2 };
+            await client.ApiPutInfo("file", path, tab.Save());
             await _server.Upload(path, "22");
             await _server.Upload(path, "333");
 

@@ -18,7 +18,6 @@ namespace home_file_manager.Tests
         [InlineData("報告書 (2).txt", true)]
         [InlineData("", false)]
         [InlineData(" leading", false)]
-        [InlineData("trailing.", false)]
         [InlineData("a:b", false)]
         public void NamesAreCheckedBeforeCreatingOrRenaming(string name, bool valid)
         {

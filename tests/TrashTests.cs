@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Net;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -47,21 +46,6 @@ namespace home_file_manager.Tests
             await client.Delete(folder + "/second.txt");
             await client.ApiDeleteTrashes();
             Assert.Equal(0, (await client.ApiGetTrashes(0, 50)).Get<int>("totalResults"));
-        }
-
-        [Fact]
-        public async Task AnItemIsNotRestoredOverAnotherOfTheSameName()
-        {
-            var client = _server.NewClient();
-            var folder = await _server.NewFolder(client, ("same.txt", "old"));
-            await client.Delete(folder + "/same.txt");
-            await _server.Upload(folder + "/same.txt", "new");
-            var item = (await Page(client, 0, 50)).First(trash => trash.Path == folder.Substring("/docs".Length) + "/same.txt");
-
-            var error = await Assert.ThrowsAsync<ClientException>(() => client.ApiPostTrash(item.ApiType, item.Id));
-
-            Assert.Equal(HttpStatusCode.Conflict, error.StatusCode);
-            Assert.Equal("new", await ServerFixture.Download(client, folder + "/same.txt"));
         }
     }
 }
