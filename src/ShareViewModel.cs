@@ -180,11 +180,11 @@ namespace home_file_manager
                 // Strips a leading "/docs" so the path is relative to the repository the API
                 // expects.
                 var path = Regex.Replace(item.Item.Path, "^/docs", "");
-                sb.Append("&path=").Append(Uri.EscapeUriString(path));
+                sb.Append("&path=").Append(Uri.EscapeDataString(path));
             }
             foreach (var address in emailAddresses)
             {
-                sb.Append("&mailAddress=").Append(Uri.EscapeUriString(address));
+                sb.Append("&mailAddress=").Append(Uri.EscapeDataString(address));
             }
             // Message may be null, so it is sent as an empty string.
             sb.Append("&text=").Append(Uri.EscapeDataString(Message ?? string.Empty));
@@ -199,7 +199,7 @@ namespace home_file_manager
             }
             if (AccessKey.Length > 0)
             {
-                sb.Append("&accessKey=").Append(Uri.EscapeUriString(AccessKey));
+                sb.Append("&accessKey=").Append(Uri.EscapeDataString(AccessKey));
             }
             sb.Append("&sendAccessKey=").Append(SendAccessKey ? "true" : "false");
             #endregion Parameters for the share post API

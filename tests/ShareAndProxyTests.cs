@@ -37,7 +37,7 @@ namespace home_file_manager.Tests
             Assert.True(client.ShareConfigEmail);
             Assert.True(client.ShareConfigAccessKey);
             var expire = DateTime.Today.AddDays(4).AddSeconds(-1).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
-            var path = Uri.EscapeUriString(folder.Substring("/docs".Length) + "/report 1.txt");
+            var path = Uri.EscapeDataString(folder.Substring("/docs".Length) + "/report 1.txt");
             await client.ApiPostShare($"repository=0&path={path}&mailAddress=guest@example.com&text=hello&expire={expire}&accessKey=k3y&sendAccessKey=false");
             var error = await Assert.ThrowsAsync<ClientException>(() => client.ApiPostShare($"repository=0&path=/no-such-file.txt&expire={expire}&sendAccessKey=false"));
             Assert.Equal(HttpStatusCode.NotFound, error.StatusCode);
