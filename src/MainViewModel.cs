@@ -17,6 +17,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using Vanara.PInvoke;
 
 namespace home_file_manager
 {
@@ -1740,6 +1741,10 @@ namespace home_file_manager
             foreach (var file in Directory.EnumerateFiles(Environment.GetFolderPath(Environment.SpecialFolder.SendTo)))
             {
                 _logger.ForDebugEvent().Message("{file}", file).Log();
+                if ((File.GetAttributes(file) & FileAttributes.Hidden) != 0)
+                {
+                    continue;
+                }
                 var menuItem = new MenuItem() { Header = Path.GetFileNameWithoutExtension(file), Tag = file };
                 SetMenuItemIcon(menuItem, "file", file, 16);
                 menuItem.Click += SendToMenuItem_Click;
@@ -1748,8 +1753,8 @@ namespace home_file_manager
         }
 
         /// <summary>
-        /// Hands the selected local items to the SendTo entry, which the shell starts with their
-        /// paths as arguments.
+        /// Hands the selected local items to the SendTo entry through its drop target, as the shell
+        /// does.
         /// </summary>
         private void SendToMenuItem_Click(object sender, RoutedEventArgs e)
         {
@@ -1757,15 +1762,28 @@ namespace home_file_manager
             {
                 var paths = mw.ListView.SelectedItems.OfType<ListItem>()
                     .Where(listItem => listItem.Item.Drive.Type == "local")
-                    .Select(listItem => $"\"{listItem.Item.Path}\"")
-                    .ToList();
-                if (paths.Count == 0)
+                    .Select(listItem => listItem.Item.Path)
+                    .ToArray();
+                if (paths.Length == 0)
                 {
                     return;
                 }
                 try
                 {
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target, string.Join(" ", paths)) { UseShellExecute = true });
+                    var item = Shell32.SHCreateItemFromParsingName<Shell32.IShellItem>(target);
+                    using (var itemReleaser = Vanara.InteropServices.ComReleaserFactory.Create(item))
+                    {
+                        var bhidSFUIObject = new Guid("3981E225-F559-11D3-8E3A-00C04F6837D5");
+                        var riid = typeof(Ole32.IDropTarget).GUID;
+                        var dropTarget = (Ole32.IDropTarget)item.BindToHandler(null, ref bhidSFUIObject, ref riid);
+                        using (var dropTargetReleaser = Vanara.InteropServices.ComReleaserFactory.Create(dropTarget))
+                        {
+                            var dataObject = new DataObject(DataFormats.FileDrop, paths);
+                            var effect = Ole32.DROPEFFECT.DROPEFFECT_COPY | Ole32.DROPEFFECT.DROPEFFECT_MOVE | Ole32.DROPEFFECT.DROPEFFECT_LINK;
+                            dropTarget.DragEnter(dataObject, default, default, ref effect).ThrowIfFailed();
+                            dropTarget.Drop(dataObject, default, default, ref effect).ThrowIfFailed();
+                        }
+                    }
                 }
                 catch (Exception ex)
                 {
