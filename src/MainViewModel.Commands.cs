@@ -793,9 +793,9 @@ namespace home_file_manager
                 await Task.Delay(200);
             }
 
-            // If all 5 attempts threw, dataTransfer is still null here.
-            _logger.ForDebugEvent().Message("{items}", dataTransfer.Items).Log();
-            if (dataTransfer.Items == null || dataTransfer.Items.Count == 0)
+            // If all 5 attempts threw, dataTransfer is still null here and nothing is pasted.
+            _logger.ForDebugEvent().Message("{items}", dataTransfer?.Items).Log();
+            if (dataTransfer?.Items == null || dataTransfer.Items.Count == 0)
             {
                 return;
             }
@@ -835,7 +835,16 @@ namespace home_file_manager
                 return false;
             }
 
-            var dataTransfer = new DataTransfer(dataObject, true);
+            DataTransfer dataTransfer;
+            try
+            {
+                dataTransfer = new DataTransfer(dataObject, true);
+            }
+            catch (Exception ex)
+            {
+                _logger.ForErrorEvent().Exception(ex).Log();
+                return false;
+            }
             if (dataTransfer.Items == null || dataTransfer.Items.Count == 0)
             {
                 return false;
