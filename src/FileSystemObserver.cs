@@ -270,8 +270,18 @@ public class FileSystemObserver
                     .Message("{parentPath} {targetPath} {itemUsername} {itemPath} {token} {readOnly}", parentPath, targetPath, itemUsername, itemPath, token, readOnly)
                     .Log();
                 // The instance is not kept here; Initialize registers it in Observers and the
-                // timer holds it.
-                new FileSystemObserver(parentPath, targetPath, itemUsername, itemPath, token, lastLockRefreshAtUtc, lastProcessedAtUtc, startedAtUtc, readOnly);
+                // timer holds it. A row that can't be restored, e.g. its temporary directory is
+                // gone, is logged and the others are still restored.
+                try
+                {
+                    new FileSystemObserver(parentPath, targetPath, itemUsername, itemPath, token, lastLockRefreshAtUtc, lastProcessedAtUtc, startedAtUtc, readOnly);
+                }
+                catch (Exception ex)
+                {
+                    FileSystemObserver._logger.ForWarnEvent()
+                        .Exception(ex)
+                        .Log();
+                }
             }
         }
         catch (Exception ex)
@@ -528,6 +538,10 @@ public class FileSystemObserver
         this._watcher.Dispose();
         this._timer.Tick -= this.Tick;
         this._timer.Stop();
+        if (this._shareStateWatcher != null)
+        {
+            App.Model.ShareStateWatcherService.Remove(this._shareStateWatcher);
+        }
         using (var connection = SqliteUtil.OpenConnection(FileSystemObserver.GetDataSource(), 5))
         {
             using (var transaction = new SqliteImmediateTransaction(connection))
@@ -620,8 +634,9 @@ public class FileSystemObserver
         FileSystemObserver._logger.ForDebugEvent()
             .Message("{oldFullPath} {fullPath}", e.OldFullPath, e.FullPath)
             .Log();
-        // Only renames whose new path differs from the watched file are queued.
-        if (this._targetPath != e.FullPath)
+        // Only renames onto the watched file are queued, as an editor saving through a temporary
+        // file does.
+        if (this._targetPath == e.FullPath)
         {
             this.Enqueue(nameof(this.OnRenamed));
         }

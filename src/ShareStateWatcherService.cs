@@ -127,11 +127,22 @@ namespace home_file_manager
             _watchers.TryAdd(watcher.Path, watcher);
         }
 
+        public void Remove(ShareStateWatcher watcher)
+        {
+            _watchers.TryRemove(watcher.Path, out var _);
+        }
+
         public void Dispose()
         {
-            // The timer is stopped first so nothing is queued after CompleteAdding, which would
-            // throw; Join waits at most 1 s.
-            _timer.Dispose();
+            // The timer is stopped first, and a running tick waited for, so nothing is queued after
+            // CompleteAdding, which would throw; Join waits at most 1 s.
+            using (var timerDisposed = new ManualResetEvent(false))
+            {
+                if (_timer.Dispose(timerDisposed))
+                {
+                    timerDisposed.WaitOne();
+                }
+            }
             _cts.Cancel();
             _jobs.CompleteAdding();
             try
