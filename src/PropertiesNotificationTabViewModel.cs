@@ -67,8 +67,8 @@ public class PropertiesNotificationTabViewModel : PropertiesTabViewModel
         foreach (var jsonNotification in jsonNotifications)
         {
             var notification = new NotificationItem(JsonUtil.ConvToObject(jsonNotification!));
-            // Types other than "role" and "user" leave RoleUser unset; FindByRoleUser later
-            // dereferences it.
+            // Types other than "role" and "user" leave RoleUser unset; such entries are shown but
+            // never matched or sent.
             if (notification.RoleUserType == "role")
             {
                 notification.RoleUser = await Parent.Tree!.FindRoleById(notification.RoleUserId!);
@@ -94,7 +94,7 @@ public class PropertiesNotificationTabViewModel : PropertiesTabViewModel
     {
         foreach (var notification in notifications)
         {
-            if (notification.RoleUser!.Type == roleUser.Type && notification.RoleUser.Id == roleUser.Id)
+            if (notification.RoleUser?.Type == roleUser.Type && notification.RoleUser.Id == roleUser.Id)
             {
                 return notification;
             }
@@ -124,7 +124,7 @@ public class PropertiesNotificationTabViewModel : PropertiesTabViewModel
     {
         foreach (var notification in Notifications)
         {
-            if (notification.IsNoneChecked())
+            if (notification.IsNoneChecked() || notification.RoleUser == null)
             {
                 continue;
             }
@@ -137,7 +137,7 @@ public class PropertiesNotificationTabViewModel : PropertiesTabViewModel
         }
         foreach (var original in _originalNotifications)
         {
-            if (original.IsNoneChecked())
+            if (original.IsNoneChecked() || original.RoleUser == null)
             {
                 continue;
             }

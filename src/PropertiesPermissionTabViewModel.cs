@@ -51,8 +51,8 @@ public class PropertiesPermissionTabViewModel : PropertiesTabViewModel
         foreach (var jsonPermission in jsonPermissions)
         {
             var permission = new PermissionItem(JsonUtil.ConvToObject(jsonPermission!));
-            // Entries that only carry derived rights are dropped on load, so the list holds only
-            // entries with at least one direct right.
+            // Derived entries that grant no right at all are dropped on load; derived entries that
+            // grant rights are shown.
             if (permission.IsOnlyDerivedChecked())
             {
                 continue;
@@ -95,7 +95,7 @@ public class PropertiesPermissionTabViewModel : PropertiesTabViewModel
     {
         foreach (var permission in permissions)
         {
-            if (permission.RoleUser!.Type == roleUser.Type && permission.RoleUser.Id == roleUser.Id)
+            if (permission.RoleUser?.Type == roleUser.Type && permission.RoleUser.Id == roleUser.Id)
             {
                 return permission;
             }
@@ -104,15 +104,16 @@ public class PropertiesPermissionTabViewModel : PropertiesTabViewModel
     }
 
     /// <summary>
-    /// Derived entries are skipped on both sides. An original direct entry that is now missing or
-    /// derived is deleted. A current direct entry that is new, was derived or differs is put.
+    /// Derived entries, and those of a type other than role or user, are skipped on both sides. An
+    /// original direct entry that is now missing or derived is deleted. A current direct entry that
+    /// is new, was derived or differs is put.
     /// </summary>
     private void CollectOperations(
         List<PermissionItem> putTargets, List<PermissionItem> deleteTargets)
     {
         foreach (var permission in Permissions)
         {
-            if (permission.Derived)
+            if (permission.Derived || permission.RoleUser == null)
             {
                 continue;
             }
@@ -127,7 +128,7 @@ public class PropertiesPermissionTabViewModel : PropertiesTabViewModel
         }
         foreach (var original in _originalPermissions)
         {
-            if (original.Derived)
+            if (original.Derived || original.RoleUser == null)
             {
                 continue;
             }
