@@ -260,18 +260,19 @@ namespace home_file_manager
             try
             {
                 var messageBuffer = new byte[4096];
-                var messageBuilder = new StringBuilder();
+                var messageBytes = new System.IO.MemoryStream();
                 int receved;
                 // A message longer than the 4096-byte buffer arrives in several reads, and the
-                // loop continues until the whole message has been read.
+                // loop continues until the whole message has been read; it is decoded as a whole,
+                // so a character split between reads stays whole.
                 do
                 {
                     receved = await pipeServer.ReadAsync(messageBuffer, 0, messageBuffer.Length);
-                    messageBuilder.Append(Encoding.UTF8.GetString(messageBuffer, 0, receved));
+                    messageBytes.Write(messageBuffer, 0, receved);
                 }
                 while (!pipeServer.IsMessageComplete);
 
-                string message = messageBuilder.ToString();
+                string message = Encoding.UTF8.GetString(messageBytes.ToArray());
                 _logger.ForDebugEvent().Message("{message}", message).Log();
 
                 string[] args = Enumerable.Cast<string>(JsonUtil.DecodeAsArray(message)).ToArray();

@@ -20,7 +20,9 @@ namespace home_file_manager {
         public FileInfo(string type, string path, string name) {
             if (type == "drive" && string.Equals(path, "/docs/", StringComparison.OrdinalIgnoreCase)) {
                 SetIcon(Properties.Resources.Icon);
-                SetLargeIcon(new System.Drawing.Icon(Properties.Resources.Icon, 256, 256));
+                using (var largeIcon = new System.Drawing.Icon(Properties.Resources.Icon, 256, 256)) {
+                    SetLargeIcon(largeIcon);
+                }
                 Type = Properties.Resources.CloudDrive;
             } else {
                 Initialize(type, path, name);
@@ -85,6 +87,7 @@ namespace home_file_manager {
                             var hIcon = imList.GetIcon(shFileInfo.iIcon, ComCtl32.IMAGELISTDRAWFLAGS.ILD_TRANSPARENT);
                             LargeIconBitmap = Imaging.CreateBitmapSourceFromHIcon(hIcon.DangerousGetHandle(), System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
                             LargeIconBitmap.Freeze();
+                            User32.DestroyIcon(hIcon);
                         }
                     }
                 }

@@ -312,13 +312,13 @@ namespace home_file_manager
         /// <summary>
         /// Returns basename+suffix, or else "basename (2)suffix", "(3)" and so on, whichever is
         /// free first. For example, with "New.txt" and "New (2).txt" taken, you get "New (3).txt".
-        /// The name check is case-sensitive and exact.
+        /// The name check ignores case, as a Windows drive does.
         /// </summary>
         public async Task<string> GenerateName(string basename, string suffix)
         {
             string name = basename + suffix;
             List<FileSystemItem> items = await LoadItems();
-            if (items.FirstOrDefault(item => item.Name == name) == null)
+            if (items.FirstOrDefault(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase)) == null)
             {
                 return name;
             }
@@ -326,7 +326,7 @@ namespace home_file_manager
             for (int num = 2; ; ++num)
             {
                 name = $"{basename} ({num}){suffix}";
-                if (items.FirstOrDefault(item => item.Name == name) == null)
+                if (items.FirstOrDefault(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase)) == null)
                 {
                     return name;
                 }

@@ -598,7 +598,7 @@ namespace home_file_manager
 
         private async void TreeViewItem_Selected(object sender, RoutedEventArgs e)
         {
-            _logger.ForDebugEvent().Message("{sender} {e}", sender, e);
+            _logger.ForDebugEvent().Message("{sender} {e}", sender, e).Log();
             e.Handled = true;
             if (sender is TreeViewItem treeViewItem)
             {
@@ -663,7 +663,7 @@ namespace home_file_manager
 
         private async void TreeViewItem_Unselected(object sender, RoutedEventArgs e)
         {
-            _logger.ForDebugEvent().Message("{sender} {e}", sender, e);
+            _logger.ForDebugEvent().Message("{sender} {e}", sender, e).Log();
             e.Handled = true;
 
             if (sender is TreeViewItem treeViewItem)

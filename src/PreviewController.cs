@@ -82,6 +82,9 @@ namespace home_file_manager
                     if (hr.Failed || stream == null)
                         throw new COMException("SHCreateStreamOnFileEx failed", (int)hr);
                     initStream.Initialize(stream, STGM.STGM_READ);
+                    // The handler keeps its own reference; ours is released so the file closes
+                    // when the handler is unloaded.
+                    Marshal.ReleaseComObject(stream);
                 }
                 else
                 {
