@@ -261,14 +261,14 @@ namespace home_file_manager
             {
                 var messageBuffer = new byte[4096];
                 var messageBytes = new System.IO.MemoryStream();
-                int receved;
+                int received;
                 // A message longer than the 4096-byte buffer arrives in several reads, and the
                 // loop continues until the whole message has been read; it is decoded as a whole,
                 // so a character split between reads stays whole.
                 do
                 {
-                    receved = await pipeServer.ReadAsync(messageBuffer, 0, messageBuffer.Length);
-                    messageBytes.Write(messageBuffer, 0, receved);
+                    received = await pipeServer.ReadAsync(messageBuffer, 0, messageBuffer.Length);
+                    messageBytes.Write(messageBuffer, 0, received);
                 }
                 while (!pipeServer.IsMessageComplete);
 

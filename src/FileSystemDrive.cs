@@ -36,7 +36,7 @@ namespace home_file_manager {
             if (Type != that.Type) {
                 return false;
             }
-            var comparison = GetStringComparision();
+            var comparison = GetStringComparison();
             return string.Equals(Name, that.Name, comparison);
         }
 
@@ -55,7 +55,7 @@ namespace home_file_manager {
             if (n != 0) {
                 return n;
             }
-            var comparison = GetStringComparision();
+            var comparison = GetStringComparison();
             return string.Compare(Name, that.Name, comparison);
         }
 
@@ -86,7 +86,7 @@ namespace home_file_manager {
         }
 
         public static FileSystemDrive FindDrive(ObservableCollection<FileSystemDrive> drives, string type, string name) {
-            return drives.FirstOrDefault(drive => drive.Type == type && string.Equals(drive.Name, name, drive.GetStringComparision()));
+            return drives.FirstOrDefault(drive => drive.Type == type && string.Equals(drive.Name, name, drive.GetStringComparison()));
         }
 
         /// <summary>
@@ -95,7 +95,7 @@ namespace home_file_manager {
         /// </summary>
         public static void UpdateLocalDrives(IList<FileSystemDrive> drives, IList<DriveInfo> driveInfoList) {
             CollectionUtil.Patch(drives, driveInfoList.Where(driveInfo => driveInfo.IsReady).ToList(),
-                (drive, driveInfo) => string.Compare(drive.Name, driveInfo.Name, drive.GetStringComparision()),
+                (drive, driveInfo) => string.Compare(drive.Name, driveInfo.Name, drive.GetStringComparison()),
                 driveInfo => new FileSystemDrive(new LocalFileSystemService(), driveInfo.Name),
                 null,
                 (drive) => drive.Type == "cloud",
@@ -114,7 +114,7 @@ namespace home_file_manager {
 
         public static int RemoveDrive(IList<FileSystemDrive> drives, string type, string name)
         {
-            var removeDrives = drives.Where(drive => drive.Type == type && string.Equals(drive.Name, name, drive.GetStringComparision())).ToList();
+            var removeDrives = drives.Where(drive => drive.Type == type && string.Equals(drive.Name, name, drive.GetStringComparison())).ToList();
             foreach (var drive in removeDrives) {
                 drives.Remove(drive);
             }
@@ -135,13 +135,13 @@ namespace home_file_manager {
         }
 
         /// <summary>
-        /// Must stay in step with GetStringComparision so equal drives hash alike.
+        /// Must stay in step with GetStringComparison so equal drives hash alike.
         /// </summary>
         private StringComparer GetStringComparer() {
             return Type == "local" ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
         }
 
-        private StringComparison GetStringComparision() {
+        private StringComparison GetStringComparison() {
             return Type == "local" ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
         }
     }

@@ -93,7 +93,7 @@ namespace home_file_manager
             }
         }
 
-        private bool HomeCanExecute(object paramteter)
+        private bool HomeCanExecute(object parameter)
         {
             return _selectedTreeItem != null;
         }
@@ -112,7 +112,7 @@ namespace home_file_manager
         /// <summary>
         /// Disabled at position 0, since -1 would fall outside the history list.
         /// </summary>
-        private bool BackCanExecute(object paramteter)
+        private bool BackCanExecute(object parameter)
         {
             return CanWalkHistory(-1);
         }
@@ -127,7 +127,7 @@ namespace home_file_manager
         /// <summary>
         /// Disabled when the position is already the last history entry.
         /// </summary>
-        private bool NextCanExecute(object paramteter)
+        private bool NextCanExecute(object parameter)
         {
             return CanWalkHistory(1);
         }
@@ -211,7 +211,7 @@ namespace home_file_manager
             }
         }
 
-        private bool RefreshCanExecute(object paramter)
+        private bool RefreshCanExecute(object parameter)
         {
             return true;
         }
@@ -295,7 +295,7 @@ namespace home_file_manager
         /// Edits proxy settings through a dialog and saves them only when the dialog returns true;
         /// cancelling leaves Settings unchanged.
         /// </summary>
-        public void ProxyConfigExecute(object paramter)
+        public void ProxyConfigExecute(object parameter)
         {
             var pvm = new ProxyViewModel()
             {
@@ -327,7 +327,7 @@ namespace home_file_manager
 
         public ICommand AboutCommand { get; private set; }
 
-        public void AboutExecute(object paramter)
+        public void AboutExecute(object parameter)
         {
             var aw = new AboutWindow(true);
             aw.ShowDialog();
@@ -1484,7 +1484,7 @@ namespace home_file_manager
         /// <summary>
         /// Returns a completed task so the synchronous UI call fits the async command signature.
         /// </summary>
-        public Task SelectAllExecute(object paramter)
+        public Task SelectAllExecute(object parameter)
         {
             if (OwnerWindow is MainWindow tw)
             {
@@ -1493,7 +1493,7 @@ namespace home_file_manager
             return Task.CompletedTask;
         }
 
-        public Task ClearSelectionExecute(object paramter)
+        public Task ClearSelectionExecute(object parameter)
         {
             if (OwnerWindow is MainWindow tw)
             {
@@ -1529,8 +1529,8 @@ namespace home_file_manager
             {
                 // Blocks until the drop ends; the result effect is broadcast so other parts can
                 // react, for example to a completed move.
-                var efftec = DragDrop.DoDragDrop(e.Element, dataObject, DragDropEffects.Copy | DragDropEffects.Move);
-                Router.Send(efftec);
+                var effect = DragDrop.DoDragDrop(e.Element, dataObject, DragDropEffects.Copy | DragDropEffects.Move);
+                Router.Send(effect);
             }
         }
 
