@@ -66,8 +66,8 @@ namespace home_file_manager
         {
             // All drives load concurrently; the result list keeps the order of Drives, not the
             // order in which loads finish.
-            var locks = await Task.WhenAll(App.Model.Drives.Select(async (drive) => (await drive.LoadItem())));
-            return locks.ToList();
+            var items = await Task.WhenAll(App.Model.Drives.Select(async (drive) => (await drive.LoadItem())));
+            return items.ToList();
         }
 
         public FileSystemDrive? FindDrive(string type, string name)

@@ -37,12 +37,12 @@ public class CloudFileSystemService : IFileSystemService
     public async Task<FileSystemItem> LoadItem(FileSystemDrive drive)
     {
         var rootJson = await Client.GetCurrentPortal();
-        var sizeFrom = JsonUtil.Get<long>(rootJson, "storageUsedSize");
-        var sizeTo = JsonUtil.Get<long>(rootJson, "storageQuotaSize");
+        var usedSize = JsonUtil.Get<long>(rootJson, "storageUsedSize");
+        var quotaSize = JsonUtil.Get<long>(rootJson, "storageQuotaSize");
         return new FileSystemItem(drive, "drive", "/docs/", drive.Service.Client.Username)
         {
-            Size = sizeFrom,
-            TotalSize = sizeTo
+            Size = usedSize,
+            TotalSize = quotaSize
         };
     }
     public string NormalizePath(string path)
@@ -333,10 +333,10 @@ public class CloudFileSystemService : IFileSystemService
     public async Task<bool> UpdateDriveInfo(FileSystemItem item)
     {
         var rootJson = await Client.GetCurrentPortal();
-        var sizeFrom = JsonUtil.Get<long>(rootJson, "storageUsedSize");
-        var sizeTo = JsonUtil.Get<long>(rootJson, "storageQuotaSize");
-        item.Size = sizeFrom;
-        item.TotalSize = sizeTo;
+        var usedSize = JsonUtil.Get<long>(rootJson, "storageUsedSize");
+        var quotaSize = JsonUtil.Get<long>(rootJson, "storageQuotaSize");
+        item.Size = usedSize;
+        item.TotalSize = quotaSize;
         return true;
     }
     public async Task<bool> NewFolder(string path)

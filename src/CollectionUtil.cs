@@ -63,39 +63,39 @@ namespace home_file_manager {
             }
             // Removals are deferred so indexes stay valid while inserting; removal then goes by
             // value, so with duplicate targets Remove takes the first equal one.
-            List<TTarget> retainItems = new List<TTarget>();
+            List<TTarget> removeItems = new List<TTarget>();
             while (sourceIndex < sourceItems.Count) {
                 TSource sourceItem = sourceItems[sourceIndex++];
                 // Default insert point is the current position, which is the end of the merged
                 // range when the target runs out.
-                int insertParentIndex = targetIndex;
+                int insertIndex = targetIndex;
                 while (targetIndex < targetItems.Count) {
                     TTarget targetItem = targetItems[targetIndex];
                     // A target accepted by breakFn marks the end of the merged range; new items go
                     // before it and nothing after it is touched.
                     if (breakFn(targetItem)) {
-                        insertParentIndex = targetIndex;
+                        insertIndex = targetIndex;
                         break;
                     }
                     int r = compareFn(targetItem, sourceItem);
                     if (r > 0) {
-                        insertParentIndex = targetIndex;
+                        insertIndex = targetIndex;
                         break;
                     } else if (r == 0) {
                         updateFn(targetItem, sourceItem);
                         updateCount++;
                         // -1 flags a match so no new item is created for this source.
-                        insertParentIndex = -1;
+                        insertIndex = -1;
                         targetIndex++;
                         break;
                     } else {
                         // Target sorts before the source and has no match, so it is dropped later.
-                        retainItems.Add(targetItem);
+                        removeItems.Add(targetItem);
                     }
                     targetIndex++;
                 }
-                if (insertParentIndex != -1) {
-                    targetItems.Insert(insertParentIndex, createFn(sourceItem));
+                if (insertIndex != -1) {
+                    targetItems.Insert(insertIndex, createFn(sourceItem));
                     createCount++;
                     // Step past the inserted item so the cursor stays on the same target.
                     targetIndex++;
@@ -108,10 +108,10 @@ namespace home_file_manager {
                 if (breakFn(targetItem)) {
                     break;
                 }
-                retainItems.Add(targetItem);
+                removeItems.Add(targetItem);
                 targetIndex++;
             }
-            foreach (var targetItem in retainItems) {
+            foreach (var targetItem in removeItems) {
                 targetItems.Remove(targetItem);
                 removeCount++;
             }

@@ -29,8 +29,8 @@ namespace home_file_manager {
         /// </summary>
         public static void Remove(StringCollection texts, string username) {
             for (int i = 0; i < texts.Count; i++) {
-                var (username2, password) = Decode(texts[i]);
-                if (username2 == username) {
+                var (savedUsername, _) = Decode(texts[i]);
+                if (savedUsername == username) {
                     texts.RemoveAt(i);
                     return;
                 }

@@ -78,10 +78,10 @@ namespace home_file_manager
             {
                 // The bool argument selects the system default (false) or the app's own choice
                 // (true).
-                var subKeyPath = PreviewController.GetPreviewHandlerClsid(".pdf", false);
-                if (subKeyPath != null)
+                var handlerClsid = PreviewController.GetPreviewHandlerClsid(".pdf", false);
+                if (handlerClsid != null)
                 {
-                    var clsid = subKeyPath.GetValueOrDefault();
+                    var clsid = handlerClsid.GetValueOrDefault();
                     sb.AppendLine("システムのデフォルトPDFプレビューハンドラーは{" + clsid.ToString() + "}です。");
                     if (clsid == PreviewController.GetEdgePreviewHandlerClsid())
                     {
@@ -101,10 +101,10 @@ namespace home_file_manager
             sb.Append("\n");
 
             {
-                var subKeyPath = PreviewController.GetPreviewHandlerClsid(".pdf", true);
-                if (subKeyPath != null)
+                var handlerClsid = PreviewController.GetPreviewHandlerClsid(".pdf", true);
+                if (handlerClsid != null)
                 {
-                    var clsid = subKeyPath.GetValueOrDefault();
+                    var clsid = handlerClsid.GetValueOrDefault();
                     sb.AppendLine("HOME File Managerが利用するPDFプレビューハンドラーは{" + clsid.ToString() + "}です。");
                     if (clsid == PreviewController.GetEdgePreviewHandlerClsid())
                     {

@@ -19,9 +19,9 @@ namespace home_file_manager {
         /// Modal message box; true only when the dialog result is true. It is already finished when
         /// returned.
         /// </summary>
-        public static Task<bool> ShowMessageBox(string title, string messageText, string text, bool NoCancel = false) {
+        public static Task<bool> ShowMessageBox(string title, string messageText, string text, bool noCancel = false) {
             var dialog = new MessageBoxWindow(title, messageText, text);
-            if (NoCancel) {
+            if (noCancel) {
                 dialog.Cancel.Visibility = Visibility.Collapsed;
             }
             return Task.FromResult(dialog.ShowDialog() == true);

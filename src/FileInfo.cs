@@ -52,11 +52,11 @@ namespace home_file_manager {
                 }
                 // The caches hold weak references, so a bitmap no view uses any more is rebuilt on
                 // the next lookup.
-                if (cacheKey != null && _iconCaches.TryGetValue(cacheKey, out WeakReference<BitmapSource> weakRef) && weakRef.TryGetTarget(out BitmapSource wrapBitmap)) {
-                    IconBitmap = wrapBitmap;
+                if (cacheKey != null && _iconCaches.TryGetValue(cacheKey, out WeakReference<BitmapSource> weakRef) && weakRef.TryGetTarget(out BitmapSource cachedBitmap)) {
+                    IconBitmap = cachedBitmap;
                 }
-                if (cacheKey != null && _largeIconCaches.TryGetValue(cacheKey, out WeakReference<BitmapSource> largeWeakRef) && largeWeakRef.TryGetTarget(out BitmapSource largeWrapBitmap)) {
-                    LargeIconBitmap = largeWrapBitmap;
+                if (cacheKey != null && _largeIconCaches.TryGetValue(cacheKey, out WeakReference<BitmapSource> largeWeakRef) && largeWeakRef.TryGetTarget(out BitmapSource cachedLargeBitmap)) {
+                    LargeIconBitmap = cachedLargeBitmap;
                 }
                 // With both bitmaps cached the shell icon handle is still freed here, as it is
                 // otherwise freed below.

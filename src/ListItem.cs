@@ -272,18 +272,18 @@ namespace home_file_manager
         public static string SizeToString(double size, int minimumUnit)
         {
             string[] units = new string[] { "B", "KB", "MB", "GB", "TB", "PB" };
-            int num;
-            for (num = 0; num < units.Length; ++num)
+            int unit;
+            for (unit = 0; unit < units.Length; ++unit)
             {
-                if (size < 1024 && num >= minimumUnit)
+                if (size < 1024 && unit >= minimumUnit)
                 {
                     break;
                 }
-                // If the loop runs past PB, num would equal units.Length and the index below would
+                // If the loop runs past PB, unit would equal units.Length and the index below would
                 // fail; PB is the largest unit.
                 size /= 1024;
             }
-            return string.Format("{0:0.#} {1}", size, units[num]);
+            return string.Format("{0:0.#} {1}", size, units[unit]);
         }
     }
 }

@@ -85,9 +85,9 @@ namespace home_file_manager
             var item = Shell32.SHCreateItemFromParsingName<Shell32.IShellItem>(path);
             using (var itemReleaser = Vanara.InteropServices.ComReleaserFactory.Create(item))
             {
-                var guidBindCtx = new Guid("B8C0BD9F-ED24-455C-83E6-D5390C4FE8C4");
+                var bhidDataObject = new Guid("B8C0BD9F-ED24-455C-83E6-D5390C4FE8C4");
                 var riid = typeof(System.Runtime.InteropServices.ComTypes.IDataObject).GUID;
-                var dataObject = (System.Runtime.InteropServices.ComTypes.IDataObject)item.BindToHandler(null, ref guidBindCtx, ref riid);
+                var dataObject = (System.Runtime.InteropServices.ComTypes.IDataObject)item.BindToHandler(null, ref bhidDataObject, ref riid);
                 using (var dataObjectReleaser = Vanara.InteropServices.ComReleaserFactory.Create(dataObject))
                 {
                     this._handler.Invoke(dataObject);

@@ -204,7 +204,7 @@ namespace home_file_manager
 
             // True only when the key exists and its default value parses as a GUID; otherwise guid
             // is zeroed.
-            bool src(string sub, out Guid guid, in string ext, in RegistryKey hkcr)
+            bool TryGetClsid(string sub, out Guid guid, in string ext, in RegistryKey hkcr)
             {
                 using var key = hkcr.OpenSubKey(sub);
                 if (key?.GetValue(null) is string s && Guid.TryParse(s, out guid))
@@ -218,27 +218,27 @@ namespace home_file_manager
                 return false;
             }
 
-            if (src($"{ext}\\ShellEx\\{{8895b1c6-b41f-4c1c-a562-0d564250836f}}", out var guid1, ext, hkcr)) return guid1;
-            if (src($@"SystemFileAssociations\{ext}\ShellEx\{{8895b1c6-b41f-4c1c-a562-0d564250836f}}", out var guid2, ext, hkcr)) return guid2;
+            if (TryGetClsid($"{ext}\\ShellEx\\{{8895b1c6-b41f-4c1c-a562-0d564250836f}}", out var guid1, ext, hkcr)) return guid1;
+            if (TryGetClsid($@"SystemFileAssociations\{ext}\ShellEx\{{8895b1c6-b41f-4c1c-a562-0d564250836f}}", out var guid2, ext, hkcr)) return guid2;
             using (var assoc = hkcr.OpenSubKey(ext))
             {
                 if (assoc?.GetValue(null) is string progId && !string.IsNullOrEmpty(progId))
                 {
-                    if (src($@"{progId}\ShellEx\{{8895b1c6-b41f-4c1c-a562-0d564250836f}}", out var guid4, ext, hkcr)) return guid4;
+                    if (TryGetClsid($@"{progId}\ShellEx\{{8895b1c6-b41f-4c1c-a562-0d564250836f}}", out var guid4, ext, hkcr)) return guid4;
                 }
 
                 if (assoc?.GetValue("PerceivedType") is string perceived && !string.IsNullOrEmpty(perceived))
                 {
-                    if (src($@"SystemFileAssociations\{perceived}\ShellEx\{{8895b1c6-b41f-4c1c-a562-0d564250836f}}", out var guid5, ext, hkcr)) return guid5;
+                    if (TryGetClsid($@"SystemFileAssociations\{perceived}\ShellEx\{{8895b1c6-b41f-4c1c-a562-0d564250836f}}", out var guid5, ext, hkcr)) return guid5;
                 }
 
                 if (assoc?.GetValue("Content Type") is string contentType && !string.IsNullOrEmpty(contentType))
                 {
-                    if (src($@"MIME\Database\Content Type\{contentType}\ShellEx\{{8895b1c6-b41f-4c1c-a562-0d564250836f}}", out var guid6, ext, hkcr)) return guid6;
+                    if (TryGetClsid($@"MIME\Database\Content Type\{contentType}\ShellEx\{{8895b1c6-b41f-4c1c-a562-0d564250836f}}", out var guid6, ext, hkcr)) return guid6;
                 }
 
             }
-            if (src("*\\ShellEx\\{8895b1c6-b41f-4c1c-a562-0d564250836f}", out var guid3, ext, hkcr)) return guid3;
+            if (TryGetClsid("*\\ShellEx\\{8895b1c6-b41f-4c1c-a562-0d564250836f}", out var guid3, ext, hkcr)) return guid3;
 
             _logger.ForDebugEvent()
                 .Message("GetPreviewHandlerClsid({ext}) => not found", ext)
