@@ -104,12 +104,12 @@ namespace home_file_manager
             {
             }
 
-            // n counts removed caches and m counts failures; only n is reported.
-            int n, m;
+            // Both counts are kept; only the removed count is reported.
+            int removedCount, failedCount;
             try
             {
-                n = 0;
-                m = 0;
+                removedCount = 0;
+                failedCount = 0;
 
                 // 一時フォルダにあるキャッシュを削除します。
                 {
@@ -126,12 +126,12 @@ namespace home_file_manager
                                 // Deletion is permanent, not to the recycle bin; one failed folder
                                 // is logged and skipped.
                                 FileSystem.DeleteDirectory(subdir.FullName, UIOption.OnlyErrorDialogs, RecycleOption.DeletePermanently);
-                                n++;
+                                removedCount++;
                             }
                             catch (Exception ex)
                             {
                                 _logger.ForWarnEvent().Exception(ex).Log();
-                                m++;
+                                failedCount++;
                             }
                         }
                     }
@@ -148,17 +148,17 @@ namespace home_file_manager
                             try
                             {
                                 FileSystem.DeleteDirectory(subdir.FullName, UIOption.OnlyErrorDialogs, RecycleOption.DeletePermanently);
-                                n++;
+                                removedCount++;
                             }
                             catch (Exception ex)
                             {
                                 _logger.ForWarnEvent().Exception(ex).Log();
-                                m++;
+                                failedCount++;
                             }
                         }
                     }
                 }
-                Message = $"{n}個のキャッシュを削除しました。";
+                Message = $"{removedCount}個のキャッシュを削除しました。";
             }
             catch (Exception ex)
             {

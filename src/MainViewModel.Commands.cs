@@ -101,8 +101,8 @@ namespace home_file_manager
         public ICommand BackCommand { get; private set; }
 
         /// <summary>
-        /// Steps one entry back in history; OnTreeItemSelected with a null tree item treats the
-        /// mode as an offset from _historyPosition.
+        /// Steps one entry back in history; OnTreeItemSelected with a null tree item moves that
+        /// offset from _historyPosition.
         /// </summary>
         private async Task BackExecute(object parameter)
         {
@@ -165,9 +165,9 @@ namespace home_file_manager
                 }
                 // After going up, the folder just left is selected in the list so the user can see
                 // where they came from.
-                if (OwnerWindow is MainWindow tw)
+                if (OwnerWindow is MainWindow mw)
                 {
-                    tw.SelectListViewItem(item);
+                    mw.SelectListViewItem(item);
                 }
             }
         }
@@ -202,11 +202,11 @@ namespace home_file_manager
                 await ApplyExpandedTreeItems(expandedSet, true);
                 await UpdateListItems(_selectedTreeItem?.Item);
 
-                if (OwnerWindow is MainWindow tw)
+                if (OwnerWindow is MainWindow mw)
                 {
                     // Clears list selection so commands do not act on items from before the
                     // refresh.
-                    tw.ListView.UnselectAll();
+                    mw.ListView.UnselectAll();
                 }
             }
         }
@@ -1486,27 +1486,27 @@ namespace home_file_manager
         /// </summary>
         public Task SelectAllExecute(object parameter)
         {
-            if (OwnerWindow is MainWindow tw)
+            if (OwnerWindow is MainWindow mw)
             {
-                tw.ListView.SelectAll();
+                mw.ListView.SelectAll();
             }
             return Task.CompletedTask;
         }
 
         public Task ClearSelectionExecute(object parameter)
         {
-            if (OwnerWindow is MainWindow tw)
+            if (OwnerWindow is MainWindow mw)
             {
-                tw.ListView.UnselectAll();
+                mw.ListView.UnselectAll();
             }
             return Task.CompletedTask;
         }
 
         public Task InvertSelectionExecute(object parameter)
         {
-            if (OwnerWindow is MainWindow tw)
+            if (OwnerWindow is MainWindow mw)
             {
-                tw.InvertListViewSelection();
+                mw.InvertListViewSelection();
             }
             return Task.CompletedTask;
         }

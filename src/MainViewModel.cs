@@ -542,14 +542,14 @@ namespace home_file_manager
 
             var menuItems = new List<MenuItem>();
             var isChecked = false;
-            var mark = false;
+            var pastSeparator = false;
             foreach (var item in _sortMenu.Items)
             {
                 if (item is Separator)
                 {
-                    mark = true;
+                    pastSeparator = true;
                 }
-                if (mark)
+                if (pastSeparator)
                 {
                     if (item is MenuItem menuItem)
                     {
@@ -699,14 +699,14 @@ namespace home_file_manager
 
         private MenuItem GetPreviewMenuItem()
         {
-            bool mark = false;
+            bool pastSeparator = false;
             foreach (var item in _layoutMenu.Items)
             {
                 if (item is Separator)
                 {
-                    mark = true;
+                    pastSeparator = true;
                 }
-                if (mark)
+                if (pastSeparator)
                 {
                     if (item is MenuItem menuItem)
                     {
@@ -888,11 +888,11 @@ namespace home_file_manager
         }
 
         /// <summary>
-        /// mode is a history offset: -1 for back, +1 for next.
+        /// A history offset: -1 for back, +1 for next.
         /// </summary>
-        private bool CanWalkHistory(int mode)
+        private bool CanWalkHistory(int offset)
         {
-            var newPosition = _historyPosition + mode;
+            var newPosition = _historyPosition + offset;
             return 0 <= newPosition && newPosition < _historyTreeItems.Count;
         }
 
@@ -948,11 +948,11 @@ namespace home_file_manager
         }
 
         /// <summary>
-        /// With a null treeItem this walks history by mode. Otherwise it selects a real tree item,
+        /// With a null treeItem this walks history by offset. Otherwise it selects a real tree item,
         /// or follows a favorite link. Either way the list is then reloaded unless _isUpdating is
         /// set.
         /// </summary>
-        private async Task OnTreeItemSelected(TreeItem treeItem, int mode)
+        private async Task OnTreeItemSelected(TreeItem treeItem, int offset)
         {
             if (treeItem == null)
             {
@@ -960,7 +960,7 @@ namespace home_file_manager
                 using (new Scoped(delegate { _isWalking = false; }))
                 {
                     _isWalking = true;
-                    var newPosition = _historyPosition + mode;
+                    var newPosition = _historyPosition + offset;
                     if (0 <= newPosition && newPosition < _historyTreeItems.Count)
                     {
                         var oldSelectedTreeItem = _selectedTreeItem;
@@ -1467,9 +1467,9 @@ namespace home_file_manager
             }
 
             CollectionUtil.Patch(ListItems, items,
-                (ListItem treeItem, FileSystemItem item) =>
+                (ListItem listItem, FileSystemItem item) =>
                 {
-                    return treeItem.Item.CompareToImpl(item, sortKind, sortAsc);
+                    return listItem.Item.CompareToImpl(item, sortKind, sortAsc);
                 },
                 (FileSystemItem item) =>
                 {
@@ -1606,7 +1606,7 @@ namespace home_file_manager
                         string result = null;
 
                         string path;
-                        string name2;
+                        string defaultName;
 
                         // Repeats until the name is free or the user chooses Overwrite. Choosing
                         // NewName asks again with the last entered name.
@@ -1614,15 +1614,15 @@ namespace home_file_manager
                         {
                             if (result == null)
                             {
-                                name2 = await parentItem.GenerateName("新規" + name, ext);
+                                defaultName = await parentItem.GenerateName("新規" + name, ext);
                             }
                             else
                             {
-                                name2 = result;
+                                defaultName = result;
                             }
 
                             var inputBox = new InputBoxWindow(title,
-                                "ファイルの名前を入力してください。", name2, 0, name2.LastIndexOf('.'));
+                                "ファイルの名前を入力してください。", defaultName, 0, defaultName.LastIndexOf('.'));
                             var dialogResult = inputBox.ShowDialog();
                             if (dialogResult != true)
                             {
@@ -1930,14 +1930,14 @@ namespace home_file_manager
                 if (SortKind == kind)
                 {
                     var newSortDir = SortDir == "昇順" ? "降順" : "昇順";
-                    bool mark = false;
+                    bool pastSeparator = false;
                     foreach (var item in _sortMenu.Items)
                     {
                         if (item is Separator)
                         {
-                            mark = true;
+                            pastSeparator = true;
                         }
-                        if (mark)
+                        if (pastSeparator)
                         {
                             if (item is MenuItem mi)
                             {

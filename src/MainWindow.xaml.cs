@@ -432,12 +432,12 @@ namespace home_file_manager
                                     }
                                     else if (Settings.Default.DragTreeItemOpenDelay >= 0)
                                     {
-                                        if (treeItem.SelectedDateTime is DateTime dt2)
+                                        if (treeItem.SelectedDateTime is DateTime selectedAt)
                                         {
                                             if (treeItem.IsExpanded == false)
                                             {
-                                                var ts = DateTime.Now - dt2;
-                                                if (ts.TotalSeconds > Settings.Default.DragTreeItemOpenDelay)
+                                                var elapsed = DateTime.Now - selectedAt;
+                                                if (elapsed.TotalSeconds > Settings.Default.DragTreeItemOpenDelay)
                                                 {
                                                     treeItem.SelectedDateTime = null;
                                                     treeItem.IsExpanded = true;
@@ -472,9 +472,9 @@ namespace home_file_manager
                                             {
                                                 if (listItem.SelectedDateTime is not null)
                                                 {
-                                                    var dt2 = (DateTime)listItem.SelectedDateTime;
-                                                    var ts = DateTime.Now - dt2;
-                                                    if (ts.TotalSeconds > Settings.Default.DragListItemOpenDelay)
+                                                    var selectedAt = (DateTime)listItem.SelectedDateTime;
+                                                    var elapsed = DateTime.Now - selectedAt;
+                                                    if (elapsed.TotalSeconds > Settings.Default.DragListItemOpenDelay)
                                                     {
                                                         listItem.SelectedDateTime = null;
                                                         await listItem.Open();
@@ -983,15 +983,15 @@ namespace home_file_manager
                         }
 
                         // decide item selection
-                        var temp = new HashSet<object>(ListView.SelectedItems.Cast<object>());
+                        var itemsToUnselect = new HashSet<object>(ListView.SelectedItems.Cast<object>());
 
                         // select items intersecting with the selection rect
                         var list = this.GetIntersectingItems(rect);
                         foreach (var item in list)
                         {
-                            if (temp.Contains(item.DataContext))
+                            if (itemsToUnselect.Contains(item.DataContext))
                             {
-                                temp.Remove(item.DataContext);
+                                itemsToUnselect.Remove(item.DataContext);
                             }
                             else
                             {
@@ -1000,7 +1000,7 @@ namespace home_file_manager
                         }
 
                         // unselect items not intersecting with the selection rect
-                        foreach (var item in temp)
+                        foreach (var item in itemsToUnselect)
                         {
                             ListView.SelectedItems.Remove(item);
                         }
@@ -1217,17 +1217,17 @@ namespace home_file_manager
                 }
 
                 // clamp
-                var swapW0 = MainGrid.ActualWidth - (this.ListViewGrid.MinWidth + this.PreviewGrid.MinWidth + 10);
-                if (this.TreeViewGrid.Width.Value > swapW0)
+                var maxTreeWidth = MainGrid.ActualWidth - (this.ListViewGrid.MinWidth + this.PreviewGrid.MinWidth + 10);
+                if (this.TreeViewGrid.Width.Value > maxTreeWidth)
                 {
                     // Math.Max keeps the column at its own MinWidth even when the window is too
                     // narrow, so the columns may then add up to more than MainGrid's width.
-                    this.TreeViewGrid.Width = new GridLength(Math.Max(swapW0, this.TreeViewGrid.MinWidth));
+                    this.TreeViewGrid.Width = new GridLength(Math.Max(maxTreeWidth, this.TreeViewGrid.MinWidth));
                 }
-                var swapW1 = MainGrid.ActualWidth - (this.TreeViewGrid.Width.Value + this.ListViewGrid.MinWidth + 10);
-                if (this.PreviewGrid.Width.Value > swapW1)
+                var maxPreviewWidth = MainGrid.ActualWidth - (this.TreeViewGrid.Width.Value + this.ListViewGrid.MinWidth + 10);
+                if (this.PreviewGrid.Width.Value > maxPreviewWidth)
                 {
-                    this.PreviewGrid.Width = new GridLength(Math.Max(swapW1, this.PreviewGrid.MinWidth));
+                    this.PreviewGrid.Width = new GridLength(Math.Max(maxPreviewWidth, this.PreviewGrid.MinWidth));
                 }
             }
             else
@@ -1242,10 +1242,10 @@ namespace home_file_manager
                 }
                 // With the preview hidden, only one 5-wide splitter is subtracted. For example, at
                 // width 800 with a list MinWidth of 100, the tree is capped at 695.
-                var swapW0 = MainGrid.ActualWidth - (this.ListViewGrid.MinWidth + 5);
-                if (this.TreeViewGrid.Width.Value > swapW0)
+                var maxTreeWidth = MainGrid.ActualWidth - (this.ListViewGrid.MinWidth + 5);
+                if (this.TreeViewGrid.Width.Value > maxTreeWidth)
                 {
-                    this.TreeViewGrid.Width = new GridLength(Math.Max(swapW0, this.TreeViewGrid.MinWidth));
+                    this.TreeViewGrid.Width = new GridLength(Math.Max(maxTreeWidth, this.TreeViewGrid.MinWidth));
                 }
             }
 
@@ -1380,28 +1380,28 @@ namespace home_file_manager
             // The selection is copied before Clear empties it.
             var selectedItems = new HashSet<object>(ListView.SelectedItems.Cast<object>());
             ListView.SelectedItems.Clear();
-            foreach (var item0 in ListView.Items)
+            foreach (var item in ListView.Items)
             {
-                if (!selectedItems.Contains(item0))
+                if (!selectedItems.Contains(item))
                 {
-                    ListView.SelectedItems.Add(item0);
+                    ListView.SelectedItems.Add(item);
                 }
             }
         }
 
-        public void SelectListViewItem(FileSystemItem self)
+        public void SelectListViewItem(FileSystemItem target)
         {
             // The selection is cleared first, so without a match nothing stays selected. Only the
-            // first item equal to self is selected and scrolled into view.
+            // first item equal to target is selected and scrolled into view.
             ListView.SelectedItems.Clear();
             foreach (var item in ListView.Items)
             {
                 if (item is ListItem listItem)
                 {
-                    var self2 = listItem.Item;
-                    if (self2 is not null)
+                    var listedItem = listItem.Item;
+                    if (listedItem is not null)
                     {
-                        if (self.Equals(self2))
+                        if (target.Equals(listedItem))
                         {
                             ListView.SelectedItem = item;
                             ListView.ScrollIntoView(item);

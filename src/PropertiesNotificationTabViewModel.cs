@@ -156,7 +156,7 @@ public class PropertiesNotificationTabViewModel : PropertiesTabViewModel
     /// <summary>
     /// The server takes the flags as the strings "true" and "false", not as JSON booleans.
     /// </summary>
-    private static string btos(bool v)
+    private static string BoolToString(bool v)
     {
         return (v) ? "true" : "false";
     }
@@ -180,9 +180,9 @@ public class PropertiesNotificationTabViewModel : PropertiesTabViewModel
                         putTarget.RoleUser!.Type!, putTarget.RoleUser.Id!,
                         new()
                         {
-                            { "whenCreated", btos(putTarget.WhenCreated) },
-                            { "whenUpdated", btos(putTarget.WhenUpdated) },
-                            { "whenDeleted", btos(putTarget.WhenDeleted) },
+                            { "whenCreated", BoolToString(putTarget.WhenCreated) },
+                            { "whenUpdated", BoolToString(putTarget.WhenUpdated) },
+                            { "whenDeleted", BoolToString(putTarget.WhenDeleted) },
                         });
                 }
                 foreach (var deleteTarget in deleteTargets)
@@ -213,11 +213,11 @@ public class PropertiesNotificationTabViewModel : PropertiesTabViewModel
         // The picker window reads the tree's root items, so they must be loaded before it is
         // shown.
         await Parent!.Tree!.LoadRootItemsIfNeeded();
-        var item = new RoleUserTreeWindow(Parent.Tree!);
-        if (item.ShowDialog() == true && item.SelectedItem != null)
+        var window = new RoleUserTreeWindow(Parent.Tree!);
+        if (window.ShowDialog() == true && window.SelectedItem != null)
         {
-            _logger.ForDebugEvent().Message("{name}", item.SelectedItem.Name).Log();
-            FindOrAddNotification(item.SelectedItem);
+            _logger.ForDebugEvent().Message("{name}", window.SelectedItem.Name).Log();
+            FindOrAddNotification(window.SelectedItem);
         }
     }
 

@@ -144,7 +144,7 @@ public class PropertiesPermissionTabViewModel : PropertiesTabViewModel
     private static readonly Logger _logger =
         NLog.LogManager.GetCurrentClassLogger();
 
-    private static string btos(bool v)
+    private static string BoolToString(bool v)
     {
         return (v) ? "true" : "false";
     }
@@ -169,11 +169,11 @@ public class PropertiesPermissionTabViewModel : PropertiesTabViewModel
                         putTarget.RoleUser!.Type!, putTarget.RoleUser.Id!,
                         new()
                         {
-                            { "canCreate", btos(putTarget.CanCreate) },
-                            { "canRead", btos(putTarget.CanRead) },
-                            { "canUpdate", btos(putTarget.CanUpdate) },
-                            { "canDelete", btos(putTarget.CanDelete) },
-                            { "canAdminister", btos(putTarget.CanAdminister) }
+                            { "canCreate", BoolToString(putTarget.CanCreate) },
+                            { "canRead", BoolToString(putTarget.CanRead) },
+                            { "canUpdate", BoolToString(putTarget.CanUpdate) },
+                            { "canDelete", BoolToString(putTarget.CanDelete) },
+                            { "canAdminister", BoolToString(putTarget.CanAdminister) }
                         });
                 }
                 foreach (var deleteTarget in deleteTargets)
@@ -199,11 +199,11 @@ public class PropertiesPermissionTabViewModel : PropertiesTabViewModel
     private async Task AddExecute(object? parameter)
     {
         await Parent!.Tree!.LoadRootItemsIfNeeded();
-        var item = new RoleUserTreeWindow(Parent.Tree!);
-        if (item.ShowDialog() == true && item.SelectedItem != null)
+        var window = new RoleUserTreeWindow(Parent.Tree!);
+        if (window.ShowDialog() == true && window.SelectedItem != null)
         {
-            _logger.ForDebugEvent().Message("{name}", item.SelectedItem.Name).Log();
-            FindOrAddPermission(item.SelectedItem);
+            _logger.ForDebugEvent().Message("{name}", window.SelectedItem.Name).Log();
+            FindOrAddPermission(window.SelectedItem);
         }
     }
 

@@ -178,7 +178,7 @@ public class PropertiesViewModel :
     {
         _logger.ForDebugEvent().Message("{parameter}", parameter).Log();
         // The view passes the window as the command parameter; any other parameter does nothing.
-        if (parameter is PropertiesWindow item)
+        if (parameter is PropertiesWindow window)
         {
             var close = true;
             foreach (var viewModel in TabViewModels)
@@ -191,7 +191,7 @@ public class PropertiesViewModel :
             }
             if (close)
             {
-                item.Close();
+                window.Close();
             }
         }
     }

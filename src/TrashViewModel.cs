@@ -107,7 +107,7 @@ namespace home_file_manager
             }
         }
 
-        public string _status = string.Empty;
+        private string _status = string.Empty;
         public string Status
         {
             get => _status;
@@ -241,9 +241,9 @@ namespace home_file_manager
         private async Task RestoreExecute(object parameter)
         {
             var selectedItems = GetSelectedItems();
-            String message1 = "指定したドキュメントを元に戻します。よろしいですか？";
-            String message2 = SelectedItemsToString(selectedItems, "対象:");
-            if (!await DialogUtil.ShowMessageBox("リストアの確認", message1, message2))
+            var caption = "指定したドキュメントを元に戻します。よろしいですか？";
+            var body = SelectedItemsToString(selectedItems, "対象:");
+            if (!await DialogUtil.ShowMessageBox("リストアの確認", caption, body))
                 return;
 
             TrashItems.Clear();
@@ -283,9 +283,9 @@ namespace home_file_manager
         private async Task DeleteExecute(object parameter)
         {
             var selectedItems = GetSelectedItems();
-            String message1 = "指定したドキュメントを完全に削除します。よろしいですか？";
-            String message2 = SelectedItemsToString(selectedItems, "対象:");
-            if (!await DialogUtil.ShowMessageBox("削除の確認", message1, message2))
+            var caption = "指定したドキュメントを完全に削除します。よろしいですか？";
+            var body = SelectedItemsToString(selectedItems, "対象:");
+            if (!await DialogUtil.ShowMessageBox("削除の確認", caption, body))
                 return;
 
             TrashItems.Clear();
@@ -321,9 +321,9 @@ namespace home_file_manager
         /// </summary>
         private async Task EmptyExecute(object parameter)
         {
-            String message1 = "ごみ箱を空にします。よろしいですか？";
-            String message2 = $"対象: {Drive.Name}";
-            if (!await DialogUtil.ShowMessageBox("消去の確認", message1, message2))
+            var caption = "ごみ箱を空にします。よろしいですか？";
+            var body = $"対象: {Drive.Name}";
+            if (!await DialogUtil.ShowMessageBox("消去の確認", caption, body))
                 return;
 
             TrashItems.Clear();

@@ -26,7 +26,7 @@ namespace home_file_manager
         /// </summary>
         public static List<ListViewItem> GetIntersectingListViewItems(ListView listView, Rect rect)
         {
-            List<ListViewItem> selectedItems = new List<ListViewItem>();
+            List<ListViewItem> intersectingItems = new List<ListViewItem>();
             var n = listView.Items.Cast<object>().ToList().Count;
             for (int i = 0; i < n; i++)
             {
@@ -35,11 +35,11 @@ namespace home_file_manager
                     Rect itemRect = new Rect(item.TranslatePoint(new Point(0, 0), listView), item.RenderSize);
                     if (itemRect.IntersectsWith(rect))
                     {
-                        selectedItems.Add(item);
+                        intersectingItems.Add(item);
                     }
                 }
             }
-            return selectedItems;
+            return intersectingItems;
         }
 
         private Point? _selectionStart;
