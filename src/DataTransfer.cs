@@ -56,12 +56,12 @@ namespace home_file_manager {
                 }
             }
             // Clipboard pastes default to copy and become move only when the low byte of Preferred
-            // DropEffect is 2, the value Move has in DragDropEffects.
+            // DropEffect is Move.
             if (updateEffect) {
                 Effect = DragDropEffects.Copy;
                 if (dataObject.GetDataPresent("Preferred DropEffect")) {
                     using (var stream = (MemoryStream)dataObject.GetData("Preferred DropEffect")) {
-                        if (stream != null && stream.Length > 0 && stream.ToArray()[0] == 2) {
+                        if (stream != null && stream.Length > 0 && stream.ToArray()[0] == (byte)DragDropEffects.Move) {
                             Effect = DragDropEffects.Move;
                         }
                     }
@@ -113,9 +113,8 @@ namespace home_file_manager {
             //   WPF doesn't propagate the dropEffect to DoDragDrop's return value, GetDataPresent("Preferred DropEffect") should be used
             switch (Effect) {
                 case DragDropEffects.Copy:
-                    // 5 is Copy|Link in DragDropEffects, stored as a little-endian four-byte
-                    // value.
-                    dataObject.SetData("Preferred DropEffect", new MemoryStream(new byte[] { 5, 0, 0, 0 }));
+                    // Copy|Link, stored as a little-endian four-byte value.
+                    dataObject.SetData("Preferred DropEffect", new MemoryStream(new byte[] { (byte)(DragDropEffects.Copy | DragDropEffects.Link), 0, 0, 0 }));
                     break;
                 case DragDropEffects.Move:
                     dataObject.SetData("Preferred DropEffect", new MemoryStream(new byte[] { (byte)DragDropEffects.Move, 0, 0, 0 }));
