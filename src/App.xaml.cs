@@ -123,7 +123,7 @@ namespace home_file_manager
 
             if (_notifyIcon != null)
             {
-                _logger.ForDebugEvent().Message($"dispose notify icon").Log();
+                _logger.ForDebugEvent().Message("dispose notify icon").Log();
                 // The icon is hidden before disposal so it does not linger in the notification
                 // area after the process exits.
                 _notifyIcon.Visible = false;
@@ -132,7 +132,7 @@ namespace home_file_manager
             }
             if (Model != null)
             {
-                _logger.ForDebugEvent().Message($"dispose model").Log();
+                _logger.ForDebugEvent().Message("dispose model").Log();
                 Model.Dispose();
                 // Model is cleared so that code running later in shutdown sees null instead of a
                 // disposed model.

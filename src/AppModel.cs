@@ -123,7 +123,7 @@ namespace home_file_manager
             };
             // Favorite appends without checking FindFavorite first, so calling it twice stores the
             // same item twice.
-            _logger.ForDebugEvent().Message($"{{text}}", linkItem.Encode()).Log();
+            _logger.ForDebugEvent().Message("{text}", linkItem.Encode()).Log();
 
             // Favorite, Unfavorite and RenameFavorite change the stored strings and save first,
             // then rebuild the Favorites list from them, so the list always matches the settings.
@@ -185,7 +185,7 @@ namespace home_file_manager
         private async void OnVolumeChangeEvent(object sender, EventArrivedEventArgs e)
         {
             var eventType = Convert.ToUInt16(e.NewEvent["EventType"]);
-            _logger.ForDebugEvent().Message($"{{eventType}}", eventType).Log();
+            _logger.ForDebugEvent().Message("{eventType}", eventType).Log();
             switch (eventType)
             {
                 case 2:  // DeviceArrival

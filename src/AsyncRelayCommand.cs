@@ -50,9 +50,8 @@ namespace home_file_manager
                 }
                 // A parameter that is not a T, including null, is passed on as default(T); a
                 // throwing predicate counts as cannot execute.
-                if (parameter is T)
+                if (parameter is T t)
                 {
-                    var t = (T)parameter;
                     return _canExecute(t);
                 }
                 else
@@ -82,9 +81,8 @@ namespace home_file_manager
             RaiseCanExecuteChanged();
             try
             {
-                if (parameter is T)
+                if (parameter is T t)
                 {
-                    var t = (T)parameter;
                     await _execute(t);
                 }
                 else

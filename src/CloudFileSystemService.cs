@@ -145,7 +145,7 @@ public class CloudFileSystemService : IFileSystemService
         var outputPath = Path.Combine(tempPath, item.Name);
 
         // ロックを取ります。
-        var token = (string?)null;
+        string? token = null;
         // A failed lock is only logged, so the document still opens with a null token for the
         // observer.
         try
@@ -179,7 +179,7 @@ public class CloudFileSystemService : IFileSystemService
         var outputPath = Path.Combine(tempPath, item.Name);
 
         // ロックを取ります。
-        var token = (string?)null;
+        string? token = null;
         try
         {
             token = await Client.Lock(item.Path);

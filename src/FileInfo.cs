@@ -38,7 +38,7 @@ namespace home_file_manager {
             if (Shell32.SHGetFileInfo(longPath ? name : path, fileAttributes, ref shFileInfo, Marshal.SizeOf(shFileInfo), Shell32.SHGFI.SHGFI_TYPENAME | Shell32.SHGFI.SHGFI_ICON | Shell32.SHGFI.SHGFI_USEFILEATTRIBUTES | Shell32.SHGFI.SHGFI_SYSICONINDEX) != IntPtr.Zero) {
                 Type = shFileInfo.szTypeName;
 
-                var cacheKey = (string)null;
+                string? cacheKey = null;
                 // Icons are cached per type name, plus extension for files, because one type name
                 // can cover icons for several extensions.
                 if (type == "directory") {
@@ -78,12 +78,10 @@ namespace home_file_manager {
 
                 if (LargeIconBitmap == null) {
                     // The jumbo image list is indexed by the system icon index from the same call.
-                    Shell32.SHIL j = Shell32.SHIL.SHIL_JUMBO;
                     object imListObj = null;
-                    var hResult = Shell32.SHGetImageList(j, typeof(ComCtl32.IImageList).GUID, ref imListObj);
+                    var hResult = Shell32.SHGetImageList(Shell32.SHIL.SHIL_JUMBO, typeof(ComCtl32.IImageList).GUID, ref imListObj);
                     if (hResult.Succeeded) {
-                        var imList = imListObj as ComCtl32.IImageList;
-                        if (imList != null) {
+                        if (imListObj is ComCtl32.IImageList imList) {
                             var hIcon = imList.GetIcon(shFileInfo.iIcon, ComCtl32.IMAGELISTDRAWFLAGS.ILD_TRANSPARENT);
                             LargeIconBitmap = Imaging.CreateBitmapSourceFromHIcon(hIcon.DangerousGetHandle(), System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
                             LargeIconBitmap.Freeze();

@@ -182,9 +182,7 @@ namespace home_file_manager
                 result = TypeToInt() - that.TypeToInt();
                 if (result == 0)
                 {
-                    FileInfo info1 = Info;
-                    FileInfo info2 = that.Info;
-                    result = string.Compare(info1.Type, info2.Type, StringComparison.OrdinalIgnoreCase);
+                    result = string.Compare(Info.Type, that.Info.Type, StringComparison.OrdinalIgnoreCase);
                 }
             }
 
@@ -376,26 +374,22 @@ namespace home_file_manager
 
         public async Task<bool> CopyItem(IFileSystemService service, string path)
         {
-            bool success = await Service.CopyItem(this, service, path);
-            return success;
+            return await Service.CopyItem(this, service, path);
         }
 
         public async Task<bool> CopyItemEx(IFileSystemService service, string path)
         {
-            bool success = await Service.CopyItemEx(this, service, path);
-            return success;
+            return await Service.CopyItemEx(this, service, path);
         }
 
         public async Task<bool> MoveItem(IFileSystemService service, string path)
         {
-            bool success = await Service.MoveItem(this, service, path);
-            return success;
+            return await Service.MoveItem(this, service, path);
         }
 
         public async Task<bool> MoveItemEx(IFileSystemService service, string path)
         {
-            bool success = await Service.MoveItemEx(this, service, path);
-            return success;
+            return await Service.MoveItemEx(this, service, path);
         }
 
         public async Task<bool> DeleteItem()

@@ -203,8 +203,7 @@ public class FileSystemObserver
 
     private static string GetDataSource()
     {
-        var path = Path.Combine(AssemblyUtil.GetAppDataFolderPath(), "observers.db");
-        return path;
+        return Path.Combine(AssemblyUtil.GetAppDataFolderPath(), "observers.db");
     }
 
     private static void CreateTableIfNotExists(SqliteConnection connection)

@@ -63,15 +63,14 @@ namespace home_file_manager
         private void Update()
         {
             var items = new List<FileSystemObserverViewItem>();
-            var list = FileSystemObserver.Observers;
-            foreach (var observer in list)
+            foreach (var observer in FileSystemObserver.Observers)
             {
                 items.Add(observer.Get(new FileSystemObserverViewItem()));
             }
             // Observers are sorted by start time, oldest first; the collection is rebuilt in one
             // pass so the view sees only the finished order.
             items.Sort((a, b) => DateTime.Compare(a.StartedAtUtc, b.StartedAtUtc));
-            _logger.ForDebugEvent().Message($"{{count}}", items.Count).Log();
+            _logger.ForDebugEvent().Message("{count}", items.Count).Log();
 
             Items.Clear();
             foreach (var item in items)

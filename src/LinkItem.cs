@@ -86,8 +86,7 @@ namespace home_file_manager
                     else
                     if (rename != null)
                     {
-                        var newName = rename;
-                        linkItem.Name = newName;
+                        linkItem.Name = rename;
                         // Rewrites the stored entry in place so the collection order is kept.
                         texts[index] = linkItem.Encode();
                     }

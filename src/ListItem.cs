@@ -258,7 +258,7 @@ namespace home_file_manager
                     // A zero total would divide by zero, so the rate falls back to 0.
                     if (total != 0)
                     {
-                        return (double)size / (double)total * 100;
+                        return (double)size / total * 100;
                     }
                 }
             }

@@ -83,10 +83,6 @@ public class RoleUserItem : INotifyPropertyChanged
                 ParentId = JsonUtil.Get<string>(that, "parentRoleId");
             }
             Name = JsonUtil.Get<string>(that, "name");
-            if (!JsonUtil.IsNullOrNotFound(that, "parentRoleId"))
-            {
-                ParentId = JsonUtil.Get<string>(that, "parentRoleId");
-            }
             // The placeholder is replaced by LoadItems on first expand.
             Items.Add(new RoleUserItem());
         }
