@@ -268,8 +268,7 @@ namespace home_file_manager
 
         private void NewWindowExecute(object parameter)
         {
-            var mw = new MainWindow();
-            mw.Show();
+            new MainWindow().Show();
         }
 
         public ICommand ConnectCommand { get; private set; }
@@ -329,8 +328,7 @@ namespace home_file_manager
 
         public void AboutExecute(object parameter)
         {
-            var aw = new AboutWindow(true);
-            aw.ShowDialog();
+            new AboutWindow(true).ShowDialog();
         }
 
         public ICommand OpenCommand { get; private set; }
@@ -676,12 +674,11 @@ namespace home_file_manager
 
                         _logger.ForDebugEvent().Message("{source} {result}", transferItem.Item.Path, path).Log();
 
-                        OverwritePromptWindow cw;
                         // Loops until the target name is free or the user chooses Overwrite.
                         // Choosing NewName asks again, and the new name can itself collide.
                         while (await toService.Exists(path))
                         {
-                            cw = new OverwritePromptWindow(
+                            var cw = new OverwritePromptWindow(
                                 "上書き確認", operation + "先が既に存在しています:\n" + path + "\n上書きしますか？\u3000新しい名前を入力しますか？");
 
                             cw.ShowDialog();
@@ -1255,8 +1252,7 @@ namespace home_file_manager
             }
             else
             {
-                var tw = new TrashWindow(new TrashViewModel() { Drive = drive });
-                tw.Show();
+                new TrashWindow(new TrashViewModel() { Drive = drive }).Show();
             }
         }
 

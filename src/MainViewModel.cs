@@ -52,7 +52,7 @@ namespace home_file_manager
         private bool _isUpdating = false;
 
         private string _title = AssemblyUtil.GetTitle();
-        private string _currentPath { get; set; } = "";
+        private string _currentPath = "";
 
         private readonly Dictionary<string, ShellNewItem> _shellNewItems = new Dictionary<string, ShellNewItem>();
 
@@ -78,7 +78,7 @@ namespace home_file_manager
         public ObservableCollection<string> PathSuggestions { get; } = new ObservableCollection<string>();
         private readonly Dictionary<string, FileSystemItem> _suggestionItems = new Dictionary<string, FileSystemItem>();
 
-        private MainViewModel.LayoutModeEnum _layoutMode = LayoutModeEnum.Details;
+        private LayoutModeEnum _layoutMode = LayoutModeEnum.Details;
         private bool _isPreviewVisible = false;
 
         public FileSystemItem ParentItem { get; private set; }
@@ -454,7 +454,7 @@ namespace home_file_manager
         {
             var menuItem = new MenuItem()
             {
-                Header = header as object,
+                Header = header,
                 IsCheckable = true, IsChecked = true,
             };
             menuItem.Click += (sender, args) => { action(header); };
@@ -601,7 +601,7 @@ namespace home_file_manager
         {
             var menuItem = new MenuItem()
             {
-                Header = header as object,
+                Header = header,
                 IsCheckable = true, IsChecked = true,
             };
             menuItem.Click += (sender, args) => { action(header); };
@@ -1595,9 +1595,7 @@ namespace home_file_manager
                         // then serves as the data.
                         if (data == "")
                         {
-                            var tempPath = Path.GetTempPath();
-                            var guid = Guid.NewGuid();
-                            data = Path.Combine(tempPath, guid.ToString("D"));
+                            data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("D"));
                             File.Create(data).Dispose();
                         }
 
@@ -1677,11 +1675,9 @@ namespace home_file_manager
 
         private void SetMenuItemIcon(MenuItem menuItem, string type, string name, int size = 16)
         {
-            var itemInfo = new FileInfo(type, name, name);
-            var bitmap = itemInfo.IconBitmap;
             menuItem.Icon = new Image()
             {
-                Source = bitmap,
+                Source = new FileInfo(type, name, name).IconBitmap,
                 Width = size,
                 Height = size,
                 Stretch = Stretch.Uniform,

@@ -119,7 +119,6 @@ namespace home_file_manager
         {
             this.PreviewController = new PreviewController(this.PreviewHost);
             _logger.ForDebugEvent().Message("{preview}", this.PreviewController).Log();
-            _ = this.PreviewController;
 
             if (DataContext is MainViewModel vm)
             {
@@ -253,8 +252,7 @@ namespace home_file_manager
             // returns null.
             while (source is not null)
             {
-                var t = source as T;
-                if (t is not null)
+                if (source is T t)
                 {
                     return t;
                 }
@@ -279,8 +277,7 @@ namespace home_file_manager
             for (int i = 0; i < count; i++)
             {
                 var child = VisualTreeHelper.GetChild(source, i);
-                var t = child as T;
-                if (t is not null)
+                if (child is T t)
                 {
                     return t;
                 }
@@ -307,8 +304,7 @@ namespace home_file_manager
             for (int i = 0; i < count; i++)
             {
                 var child = VisualTreeHelper.GetChild(source, i);
-                var t = child as T;
-                if (t is not null)
+                if (child is T t)
                 {
                     resultList.Add(t);
                 }
@@ -453,8 +449,7 @@ namespace home_file_manager
                             var listViewItem = FindAncestor<ListViewItem>(hit);
                             if (listViewItem is not null)
                             {
-                                var listItem = listViewItem.DataContext as ListItem;
-                                if (listItem is not null)
+                                if (listViewItem.DataContext is ListItem listItem)
                                 {
                                     dt.Update(listItem.Item, e);
 
@@ -470,9 +465,8 @@ namespace home_file_manager
                                         {
                                             if (Settings.Default.DragListItemOpenDelay >= 0)
                                             {
-                                                if (listItem.SelectedDateTime is not null)
+                                                if (listItem.SelectedDateTime is DateTime selectedAt)
                                                 {
-                                                    var selectedAt = (DateTime)listItem.SelectedDateTime;
                                                     var elapsed = DateTime.Now - selectedAt;
                                                     if (elapsed.TotalSeconds > Settings.Default.DragListItemOpenDelay)
                                                     {
@@ -533,8 +527,7 @@ namespace home_file_manager
             var hit = MainGrid.InputHitTest(e.GetPosition(MainGrid)) as DependencyObject;
             if (hit is not null)
             {
-                var dt = content as DataTransfer;
-                if (dt is not null)
+                if (content is DataTransfer dt)
                 {
                     if (this.DataContext is MainViewModel vm)
                     {
@@ -863,8 +856,7 @@ namespace home_file_manager
             var list = ListView.Items.Cast<object>().ToList();
             for (var i = 0; i < list.Count; i++)
             {
-                var item = ListView.ItemContainerGenerator.ContainerFromIndex(i) as ListViewItem;
-                if (item is not null)
+                if (ListView.ItemContainerGenerator.ContainerFromIndex(i) is ListViewItem item)
                 {
                     var rect2 = new Rect(
                         item.TranslatePoint(new Point(0, 0), ListView),
@@ -945,8 +937,7 @@ namespace home_file_manager
                 return false;
             }
 
-            var rect3 = MakeRect(listViewItem, listView);
-            return rect3.Contains(p);
+            return MakeRect(listViewItem, listView).Contains(p);
         }
 
         private void ListView_MouseMove(object sender, MouseEventArgs e)
@@ -1088,8 +1079,7 @@ namespace home_file_manager
                                 // mouse.
                                 foreach (var src in ListView.SelectedItems)
                                 {
-                                    var listItem = src as ListItem;
-                                    if (listItem is not null)
+                                    if (src is ListItem listItem)
                                     {
                                         items.Add(listItem.Item);
                                     }
@@ -1420,11 +1410,9 @@ namespace home_file_manager
             // The sort key is the header's Tag, and headers without a string Tag do nothing.
             if (e.OriginalSource is GridViewColumnHeader gvh)
             {
-                var column = gvh.Column;
-                if (column is not null)
+                if (gvh.Column is not null)
                 {
-                    var tag = gvh.Tag as string;
-                    if (tag is not null)
+                    if (gvh.Tag is string tag)
                     {
                         if (this.DataContext is MainViewModel vm)
                         {
