@@ -67,8 +67,7 @@ namespace home_file_manager
                 _handler = (Shell32.IPreviewHandler)Activator.CreateInstance(t!);
 
                 // 初期化（IInitializeWithFile を優先、ほかは IInitializeWithStream を試す）
-                var initFile = _handler as Shell32.IInitializeWithFile;
-                if (initFile != null)
+                if (_handler is Shell32.IInitializeWithFile initFile)
                 {
                     initFile.Initialize(filePath, STGM.STGM_READ);
                 }

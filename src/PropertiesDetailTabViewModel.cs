@@ -41,30 +41,27 @@ public class PropertiesDetailTabViewModel : PropertiesTabViewModel
         // The item name is passed twice to build the FileInfo used for the icon and the type.
         var fileInfo = new FileInfo(Parent.Item.Type, Parent.Item.Name, Parent.Item.Name);
 
-        IconImageSource = (ImageSource?)fileInfo.IconBitmap;
+        IconImageSource = fileInfo.IconBitmap;
 
         FileName = Parent.Item.Name;
 
         FileType = fileInfo.Type;
         // Strips a leading "/docs" only, e.g. "/docs/a/b" becomes "/a/b".
         ParentPath = Regex.Replace(Parent.Item.ParentPath, "^/docs", "");
-        if (Parent.Item.Size != null)
+        if (Parent.Item.Size is long size)
         {
-            long size = (long)Parent.Item.Size;
             Size = ListItem.SizeToString(size, 0);
         }
         // The family name comes first, then a space; if both parts are missing, the text is a
         // single space.
         CreationUser = JsonUtil.Get<string>(Parent.Info, "creatorUserFamilyName") + " " + JsonUtil.Get<string>(Parent.Info, "creatorUserFirstName");
-        if (Parent.Item.CreationTime != null)
+        if (Parent.Item.CreationTime is DateTime creationTime)
         {
-            var creationTime = (DateTime)Parent.Item.CreationTime;
             CreationTime = creationTime.ToString("yyyy/MM/dd HH:mm");
         }
         LastModifiedUser = JsonUtil.Get<string>(Parent.Info, "modifierUserFamilyName") + " " + JsonUtil.Get<string>(Parent.Info, "modifierUserFirstName");
-        if (Parent.Item.LastModifiedTime != null)
+        if (Parent.Item.LastModifiedTime is DateTime lastModifiedTime)
         {
-            var lastModifiedTime = (DateTime)Parent.Item.LastModifiedTime;
             LastModifiedTime = lastModifiedTime.ToString("yyyy/MM/dd HH:mm");
         }
         // Locked is read only when the key is present and not null; otherwise it stays false.

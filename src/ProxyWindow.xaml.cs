@@ -27,8 +27,7 @@ public partial class ProxyWindow : Window
             // 二度押し防止
             OkButton.IsEnabled = false;
             {
-                var viewModel = DataContext as ProxyViewModel;
-                if (viewModel != null)
+                if (DataContext is ProxyViewModel viewModel)
                 {
                     // A failed check returns early and leaves the dialog open. The finally block
                     // still enables the button again.

@@ -122,7 +122,7 @@ namespace home_file_manager
             {
                 // Only requires exactly one @ with text on both sides; longer than 256 characters
                 // is rejected.
-                var match = System.Text.RegularExpressions.Regex.Match(address.Trim(), "^([^@]+@[^@]+)$");
+                var match = Regex.Match(address.Trim(), "^([^@]+@[^@]+)$");
                 if (!match.Success || match.Groups[1].Value.Length > 256)
                 {
                     Alert("メールアドレスの指定が不正です。", "バリデーションエラー");
@@ -221,15 +221,15 @@ namespace home_file_manager
             sb.Clear();
             if (emailAddresses.Count > 0)
             {
-                sb.Append($"登録メールアドレスにファイルダウンロード情報を送信しました。\n");
+                sb.Append("登録メールアドレスにファイルダウンロード情報を送信しました。\n");
             }
             else
             {
-                sb.Append($"以下のダウンロード専用URLをご案内ください。\n");
+                sb.Append("以下のダウンロード専用URLをご案内ください。\n");
                 sb.Append($"https://share.example/homebox/document/file/share/download?shareId={shareId}\n");
             }
             sb.Append("\n");
-            sb.Append($"共有したファイルの移動・削除・ファイル名変更はおこなわないでください。\n");
+            sb.Append("共有したファイルの移動・削除・ファイル名変更はおこなわないでください。\n");
             sb.Append($"有効期限: {SelectedDateTime?.ToString("yyyy/MM/dd")}\n");
             // The key is shown on screen when no mail goes out or mail is sent without the key, so
             // the owner can pass it on.
@@ -240,9 +240,7 @@ namespace home_file_manager
                     sb.Append($"アクセスキー: {AccessKey}\n");
                 }
             }
-            {
-                await DialogUtil.ShowMessageBox("共有完了", "ファイルの共有が完了しました。", sb.ToString(), true);
-            }
+            await DialogUtil.ShowMessageBox("共有完了", "ファイルの共有が完了しました。", sb.ToString(), true);
 
             return true;
         }

@@ -161,7 +161,7 @@ namespace home_file_manager
             {
                 _logger.ForErrorEvent().Exception(ex).Log();
                 Status = "データ取得でエラーが発生しました。";
-            };
+            }
         }
 
         /// <summary>
@@ -193,8 +193,7 @@ namespace home_file_manager
                     {
                         foreach (var item in items)
                         {
-                            TrashItem trashItem = item as TrashItem;
-                            if (trashItem != null)
+                            if (item is TrashItem trashItem)
                                 selectedItems.Add(trashItem);
                         }
                     }
@@ -267,7 +266,7 @@ namespace home_file_manager
                 // i is the index of the item that failed, so the status shows its 1-based
                 // position.
                 Status = $"元に戻す処理でエラーが発生しました。({i + 1}/{n})";
-            };
+            }
         }
 
         private bool RestoreCanExecute(object parameter)
@@ -305,7 +304,7 @@ namespace home_file_manager
             {
                 _logger.ForErrorEvent().Exception(ex).Log();
                 Status = $"削除処理でエラーが発生しました。({i + 1}/{n})";
-            };
+            }
         }
 
         private bool DeleteCanExecute(object parameter)
@@ -337,7 +336,7 @@ namespace home_file_manager
             {
                 _logger.ForErrorEvent().Exception(ex).Log();
                 Status = "ごみ箱を空にする処理でエラーが発生しました。";
-            };
+            }
         }
 
         private bool EmptyCanExecute(object parameter)

@@ -27,7 +27,7 @@ namespace home_file_manager
         public static List<ListViewItem> GetIntersectingListViewItems(ListView listView, Rect rect)
         {
             List<ListViewItem> intersectingItems = new List<ListViewItem>();
-            var n = listView.Items.Cast<object>().ToList().Count;
+            var n = listView.Items.Count;
             for (int i = 0; i < n; i++)
             {
                 if (listView.ItemContainerGenerator.ContainerFromIndex(i) is ListViewItem item)
