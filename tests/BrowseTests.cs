@@ -6,7 +6,7 @@ using Xunit;
 namespace home_file_manager.Tests
 {
     /// <summary>
-    /// Jobs 4 and 5: logging in reads the user and the drive's usage, and the login is saved until
+    /// Logging in reads the user and the drive's usage, and the login is saved until
     /// disconnect; a folder is listed with the
     /// PROPFIND entries that CloudFileSystemService.LoadItems reads.
     /// </summary>

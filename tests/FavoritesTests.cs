@@ -5,7 +5,7 @@ using Xunit;
 namespace home_file_manager.Tests
 {
     /// <summary>
-    /// Job 12: favourites are kept as encoded LinkItems in the Favorites setting, which
+    /// Favourites are kept as encoded LinkItems in the Favorites setting, which
     /// AppModel.Favorite, Unfavorite and RenameFavorite change through LinkItem.
     /// </summary>
     public class FavoritesTests

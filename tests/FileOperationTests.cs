@@ -5,7 +5,7 @@ using Xunit;
 namespace home_file_manager.Tests
 {
     /// <summary>
-    /// Jobs 6 to 11 on a cloud drive, through the Client calls that CloudFileSystemService makes:
+    /// File operations on a cloud drive, through the Client calls that CloudFileSystemService makes:
     /// open, edit (lock refresh and release), new folder, rename, delete, copy and move.
     /// </summary>
     [Collection("server")]

@@ -7,7 +7,7 @@ using Xunit;
 namespace home_file_manager.Tests
 {
     /// <summary>
-    /// Job 14: the cloud properties window's tabs, read with the classes its view models build
+    /// The cloud properties window's tabs, read with the classes its view models build
     /// (Permission, AuditItem, NotificationItem, RoleUserTree).
     /// </summary>
     [Collection("server")]

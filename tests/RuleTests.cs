@@ -9,8 +9,8 @@ using Xunit;
 namespace home_file_manager.Tests
 {
     /// <summary>
-    /// Rules the jobs rest on: names and paths (jobs 5, 8, 9), the drive list patch (job 5), message routing between the views and the view model, and the
-    /// observers' store (job 7).
+    /// Rules the operations rest on: names and paths, the drive list patch, message routing between the
+    /// views and the view model, and the observers' store.
     /// </summary>
     public class RuleTests
     {

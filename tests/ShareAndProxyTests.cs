@@ -6,7 +6,7 @@ using Xunit;
 namespace home_file_manager.Tests
 {
     /// <summary>
-    /// Jobs 15 and 16: sharing with guests as ShareViewModel.Apply posts it, under the rules of
+    /// Sharing with guests as ShareViewModel.Apply posts it, under the rules of
     /// share-config.ini; the proxy check that ProxyViewModel.Check runs before saving.
     /// </summary>
     [Collection("server")]

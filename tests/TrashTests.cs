@@ -5,7 +5,7 @@ using Xunit;
 namespace home_file_manager.Tests
 {
     /// <summary>
-    /// Job 13: the cloud trash window's calls, a page at a time as TrashViewModel.Update reads them.
+    /// The cloud trash window's calls, a page at a time as TrashViewModel.Update reads them.
     /// </summary>
     [Collection("server")]
     public class TrashTests
