@@ -1,7 +1,7 @@
 namespace home_file_manager;
 
 /// <summary>
-/// ãƒ­ãƒ¼ã‚«ãƒ«ãƒ‡ãƒ¼ã‚¿ã‚¯ãƒ©ã‚¹
+/// ローカルデータクラス
 /// </summary>
 public class ClientPath
 {

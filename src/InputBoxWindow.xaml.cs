@@ -5,7 +5,7 @@ namespace home_file_manager;
 
 public partial class InputBoxWindow
 {
-    // IME ìÔóÕíÜaOéZÇ»Ç«ÇîªíËÇ∑ÇÈÅB
+    // IME 入力中（変換中など）かを判定する。
     private bool _composing = false;
 
     /// <summary>
@@ -87,7 +87,7 @@ public partial class InputBoxWindow
         // unchanged.
         if (e.Key == Key.Return && Keyboard.Modifiers == ModifierKeys.None)
         {
-            // IMEïœä∑ÅiEnterÅj
+            // IME変換（Enter）
             if (!_composing)
             {
                 e.Handled = true;
@@ -97,7 +97,7 @@ public partial class InputBoxWindow
         else
         if (e.Key == Key.Escape && Keyboard.Modifiers == ModifierKeys.None)
         {
-            // IMEïœä∑ÅiEscÅj
+            // IME変換（Esc）
             if (!_composing)
             {
                 e.Handled = true;

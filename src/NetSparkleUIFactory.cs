@@ -15,7 +15,7 @@ using NetSparkleUpdater.UI.WPF.ViewModels;
 namespace home_file_manager;
 
 /// <summary>
-/// NetSparkle UIFactory ã‚¯ãƒ©ã‚¹
+/// NetSparkle UIFactory クラス
 /// </summary>
 public class NetSparkleUIFactory(ImageSource applicationIcon) : UIFactory(applicationIcon)
 {
@@ -25,7 +25,7 @@ public class NetSparkleUIFactory(ImageSource applicationIcon) : UIFactory(applic
     private static readonly NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
 
     /// <summary>
-    /// ç‰¹å®šã®åå‰ã‚’æŒã¤å­è¦ç´ ã‚’å†å¸°çš„ã«æ¤œç´¢
+    /// 特定の名前を持つ子要素を再帰的に検索
     /// </summary>
     public static T? FindChildByName<T>(DependencyObject parent, string name) where T : FrameworkElement
     {
@@ -58,7 +58,7 @@ public class NetSparkleUIFactory(ImageSource applicationIcon) : UIFactory(applic
     }
 
     /// <summary>
-    /// ãƒ†ã‚­ã‚¹ãƒˆã‚’æŒã¤å­ã®TextBlockè¦ç´ ã‚’å†å¸°çš„ã«æ¤œç´¢
+    /// テキストを持つ子のTextBlock要素を再帰的に検索
     /// </summary>
     public static TextBlock? FindChildTextBlockByText(DependencyObject parent, string text)
     {
@@ -81,7 +81,7 @@ public class NetSparkleUIFactory(ImageSource applicationIcon) : UIFactory(applic
     }
 
     /// <summary>
-    /// ç‰¹å®šã®ã‚³ãƒ³ãƒ†ãƒ³ãƒ„ã‚’æŒã¤å­è¦ç´ ã‚’å†å¸°çš„ã«æ¤œç´¢
+    /// 特定のコンテンツを持つ子要素を再帰的に検索
     /// </summary>
     public static T? FindChildByContent<T>(DependencyObject parent, object content) where T : ContentControl
     {
@@ -127,7 +127,7 @@ public class NetSparkleUIFactory(ImageSource applicationIcon) : UIFactory(applic
         {
             _logger.ForDebugEvent().Message("{title}", window.Title).Log();
 
-            // ãƒ­ã‚±ãƒ¼ãƒ«åˆ‡ã‚Šæ›¿ãˆã®ãŸã‚æ‰‹å‹•ã§è¨­å®šã™ã‚‹
+            // ロケール切り替えのため手動で設定する
             AppCastItem item = updates.FirstOrDefault();
             // The header and info text live on the view model, so they are set here rather than on
             // window controls.
@@ -155,7 +155,7 @@ public class NetSparkleUIFactory(ImageSource applicationIcon) : UIFactory(applic
             // lookup waits for Loaded. A button that is not found keeps its original text.
             window.Loaded += (s, e) =>
             {
-                // ãƒ­ã‚±ãƒ¼ãƒ«åˆ‡ã‚Šæ›¿ãˆã®ãŸã‚æ‰‹å‹•ã§è¨­å®šã™ã‚‹
+                // ロケール切り替えのため手動で設定する
                 Button? skipButton = FindChildByName<Button>(window, "SkipButton");
                 if (skipButton != null)
                 {
@@ -185,7 +185,7 @@ public class NetSparkleUIFactory(ImageSource applicationIcon) : UIFactory(applic
     {
         _logger.ForDebugEvent().Message("{downloadTitle} {actionButtonTitleAfterDownload}", downloadTitle, actionButtonTitleAfterDownload).Log();
 
-        // ãƒ­ã‚±ãƒ¼ãƒ«åˆ‡ã‚Šæ›¿ãˆã®ãŸã‚æ‰‹å‹•ã§è¨­å®šã™ã‚‹
+        // ロケール切り替えのため手動で設定する
         downloadTitle = "";
         // This must be set before the base call, which builds the window with this label.
         actionButtonTitleAfterDownload = Resources.InstallRelaunch;
@@ -213,7 +213,7 @@ public class NetSparkleUIFactory(ImageSource applicationIcon) : UIFactory(applic
 
             window.Loaded += (s, e) =>
             {
-                // ãƒ­ã‚±ãƒ¼ãƒ«åˆ‡ã‚Šæ›¿ãˆã®ãŸã‚æ‰‹å‹•ã§è¨­å®šã™ã‚‹
+                // ロケール切り替えのため手動で設定する
                 TextBlock? textBlock = FindChildTextBlockByText(window, "Checking for Updates...");
                 if (textBlock != null)
                 {
@@ -253,7 +253,7 @@ public class NetSparkleUIFactory(ImageSource applicationIcon) : UIFactory(applic
     }
 
     /// <summary>
-    /// ã‚¢ãƒƒãƒ—ãƒ‡ãƒ¼ãƒˆã®ãƒ€ã‚¤ã‚¢ãƒ­ã‚°ã‚’è¡¨ç¤ºã™ã‚‹
+    /// アップデートのダイアログを表示する
     /// </summary>
     private void ShowMessageImpl(string title, string message)
     {

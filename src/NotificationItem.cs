@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace home_file_manager;
 
 /// <summary>
-/// é€šçŸ¥æƒ…å ±é …ç›®ã‚¯ãƒ©ã‚¹
+/// 通知情報項目クラス
 /// </summary>
 public class NotificationItem
 {
@@ -29,7 +29,7 @@ public class NotificationItem
     public AsyncRelayCommand<object> RemoveCommand { get; set; } = default!;
 
     /// <summary>
-    /// å‰Šé™¤ã‚’å®Ÿè¡Œã™ã‚‹
+    /// 削除を実行する
     /// </summary>
     private Task RemoveExecute(object? parameter)
     {
@@ -41,7 +41,7 @@ public class NotificationItem
     }
 
     /// <summary>
-    /// ã‚³ãƒ³ã‚¹ãƒˆãƒ©ã‚¯ã‚¿
+    /// コンストラクタ
     /// </summary>
     public NotificationItem()
     {
@@ -49,7 +49,7 @@ public class NotificationItem
     }
 
     /// <summary>
-    /// ã‚³ãƒ³ã‚¹ãƒˆãƒ©ã‚¯ã‚¿
+    /// コンストラクタ
     /// </summary>
     public NotificationItem(Dictionary<string, object> that)
     {
@@ -74,7 +74,7 @@ public class NotificationItem
     }
 
     /// <summary>
-    /// ã‚³ãƒ³ã‚¹ãƒˆãƒ©ã‚¯ã‚¿
+    /// コンストラクタ
     /// </summary>
     public NotificationItem(RoleUserItem that)
     {
@@ -89,7 +89,7 @@ public class NotificationItem
     }
 
     /// <summary>
-    /// ã™ã¹ã¦ãŒãƒã‚§ãƒƒã‚¯æ¸ˆã¿ã‹åˆ¤æ–­
+    /// すべてがチェック済みか判断
     /// </summary>
     public bool IsAllChecked()
     {
@@ -97,7 +97,7 @@ public class NotificationItem
     }
 
     /// <summary>
-    /// ä½•ã‚‚ãƒã‚§ãƒƒã‚¯ã•ã‚Œã¦ã„ãªã„ã‹åˆ¤æ–­
+    /// 何もチェックされていないか判断
     /// </summary>
     public bool IsNoneChecked()
     {
@@ -105,7 +105,7 @@ public class NotificationItem
     }
 
     /// <summary>
-    /// åŒã˜æ¨©é™ã‹åˆ¤æ–­
+    /// 同じ権限か判断
     /// </summary>
     public bool IsSameNotification(NotificationItem that)
     {

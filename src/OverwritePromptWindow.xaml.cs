@@ -7,17 +7,17 @@ using NLog.Targets;
 namespace home_file_manager;
 
 /// <summary>
-/// é‡è¤‡ãƒ—ãƒ­ãƒ³ãƒ—ãƒˆã‚¯ãƒ©ã‚¹
+/// 重複プロンプトクラス
 /// </summary>
 public partial class OverwritePromptWindow : Window
 {
     /// <summary>
-    /// Overwrite:ä¸Šæ›¸ã, NewName:æ–°åã§è¿½åŠ , Cancel:ã‚­ãƒ£ãƒ³ã‚»ãƒ«
+    /// Overwrite:上書き, NewName:新名で追加, Cancel:キャンセル
     /// </summary>
     public string PromptResult { get; set; } = string.Empty;
 
     /// <summary>
-    /// ã‚³ãƒ³ã‚¹ãƒˆãƒ©ã‚¯ã‚¿
+    /// コンストラクタ
     /// </summary>
     public OverwritePromptWindow(string promptTitle, string promptText)
     {
@@ -27,7 +27,7 @@ public partial class OverwritePromptWindow : Window
     }
 
     /// <summary>
-    /// ä¸Šæ›¸ããƒœã‚¿ãƒ³ä¸‹
+    /// 上書きボタン下
     /// </summary>
     private void Overwrite_Click(object sender, RoutedEventArgs e)
     {
@@ -36,7 +36,7 @@ public partial class OverwritePromptWindow : Window
     }
 
     /// <summary>
-    /// æ–°åã§è¿½åŠ ãƒœã‚¿ãƒ³ä¸‹
+    /// 新名で追加ボタン下
     /// </summary>
     private void NewName_Click(object sender, RoutedEventArgs e)
     {
@@ -45,7 +45,7 @@ public partial class OverwritePromptWindow : Window
     }
 
     /// <summary>
-    /// ã‚­ãƒ£ãƒ³ã‚»ãƒ«ãƒœã‚¿ãƒ³ä¸‹
+    /// キャンセルボタン下
     /// </summary>
     private void Cancel_Click(object sender, RoutedEventArgs e)
     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace home_file_manager;
 
 /// <summary>
-/// æ¨©é™æƒ…å ±ã‚¯ãƒ©ã‚¹
+/// 権限情報クラス
 /// </summary>
 public class Permission
 {
@@ -22,7 +22,7 @@ public class Permission
     public bool CanReadAdminister { get => CanRead && CanAdminister; }
 
     /// <summary>
-    /// ã‚³ãƒ³ã‚¹ãƒˆãƒ©ã‚¯ã‚¿
+    /// コンストラクタ
     /// </summary>
     public Permission()
     {
@@ -30,7 +30,7 @@ public class Permission
     }
 
     /// <summary>
-    /// ã‚³ãƒ³ã‚¹ãƒˆãƒ©ã‚¯ã‚¿
+    /// コンストラクタ
     /// </summary>
     public Permission(Dictionary<string, object> that)
     {

@@ -8,17 +8,17 @@ using System.Windows;
 namespace home_file_manager;
 
 /// <summary>
-/// æ¨©é™æƒ…å ±é …ç›®ã‚¯ãƒ©ã‚¹
+/// 権限情報項目クラス
 /// </summary>
 public class PermissionItem : Permission, INotifyPropertyChanged
 {
     /// <summary>
-    /// PropertyChangedã‚¤ãƒ™ãƒ³ãƒˆ
+    /// PropertyChangedイベント
     /// </summary>
     public event PropertyChangedEventHandler? PropertyChanged;
 
     /// <summary>
-    /// PropertyChangedã‚¤ãƒ™ãƒ³ãƒˆ ã®ç™ºç¯
+    /// PropertyChangedイベント の発火
     /// </summary>
     private void OnPropertyChanged(string propertyName)
     {
@@ -26,12 +26,12 @@ public class PermissionItem : Permission, INotifyPropertyChanged
     }
 
     /// <summary>
-    /// è¦ªã‹ã‚‰ç¶™æ‰¿ã—ãŸæ¨©é™ã‹
+    /// 親から継承した権限か
     /// </summary>
     private bool _derived = false;
 
     /// <summary>
-    /// è¦ªã‹ã‚‰ç¶™æ‰¿ã—ãŸæ¨©é™ã‹
+    /// 親から継承した権限か
     /// </summary>
     public bool Derived
     {
@@ -50,47 +50,47 @@ public class PermissionItem : Permission, INotifyPropertyChanged
     }
 
     /// <summary>
-    /// è¦ªã‹ã‚‰ç¶™æ‰¿ã—ãŸæ¨©é™ã§ã¯ãªã„ã‹
+    /// 親から継承した権限ではないか
     /// </summary>
     public bool NotDerived { get => !Derived; }
 
     /// <summary>
-    /// æ¨©é™ãƒ­ãƒ¼ãƒ«/ãƒ¦ãƒ¼ã‚¶åŒºåˆ† role/user
+    /// 権限ロール/ユーザ区分 role/user
     /// </summary>
     public string RoleUserType { get; set; } = default!;
 
     /// <summary>
-    /// æ¨©é™ãƒ­ãƒ¼ãƒ«ID/ãƒ¦ãƒ¼ã‚¶ãƒ¼ID
+    /// 権限ロールID/ユーザーID
     /// </summary>
     public string RoleUserId { get; set; } = default!;
 
     /// <summary>
-    /// æ¨©é™ãƒ­ãƒ¼ãƒ«/ãƒ¦ãƒ¼ã‚¶ãƒ¼æƒ…å ±
+    /// 権限ロール/ユーザー情報
     /// </summary>
     public RoleUserItem RoleUser { get; set; } = default!;
 
     /// <summary>
-    /// æ¨©é™ãƒ­ãƒ¼ãƒ«/ãƒ¦ãƒ¼ã‚¶ãƒ¼ç”»åƒã®URL
+    /// 権限ロール/ユーザー画像のURL
     /// </summary>
     public string? RoleUserIcon { get => RoleUser?.Icon; }
 
     /// <summary>
-    /// æ¨©é™ãƒ­ãƒ¼ãƒ«ï¼ãƒ¦ãƒ¼ã‚¶ãƒ¼å
+    /// 権限ロール／ユーザー名
     /// </summary>
     public string? RoleUserName { get => RoleUser?.Name; }
 
     /// <summary>
-    /// å‰Šé™¤ãƒœã‚¿ãƒ³è¡¨ç¤ºçŠ¶æ…‹
+    /// 削除ボタン表示状態
     /// </summary>
     public Visibility RemoveVisibility { get; set; } = Visibility.Visible;
 
     /// <summary>
-    /// å‰Šé™¤ã‚³ãƒžãƒ³ãƒ‰
+    /// 削除コマンド
     /// </summary>
     public AsyncRelayCommand<object> RemoveCommand { get; set; } = default!;
 
     /// <summary>
-    /// å‰Šé™¤ã‚’å®Ÿè¡Œã™ã‚‹
+    /// 削除を実行する
     /// </summary>
     private Task RemoveExecute(object? parameter)
     {
@@ -102,7 +102,7 @@ public class PermissionItem : Permission, INotifyPropertyChanged
     }
 
     /// <summary>
-    /// ã‚³ãƒ³ã‚¹ãƒˆãƒ©ã‚¯ã‚¿
+    /// コンストラクタ
     /// </summary>
     public PermissionItem(Dictionary<string, object> that) : base(that)
     {
@@ -128,7 +128,7 @@ public class PermissionItem : Permission, INotifyPropertyChanged
     }
 
     /// <summary>
-    /// ã‚³ãƒ³ã‚¹ãƒˆãƒ©ã‚¯ã‚¿
+    /// コンストラクタ
     /// </summary>
     public PermissionItem(RoleUserItem that)
     {
@@ -147,7 +147,7 @@ public class PermissionItem : Permission, INotifyPropertyChanged
     }
 
     /// <summary>
-    /// ç¶™æ‰¿ã®ã¿ã«ãƒã‚§ãƒƒã‚¯ã•ã‚Œã¦ã„ã‚‹ã‹åˆ¤æ–­
+    /// 継承のみにチェックされているか判断
     /// </summary>
     public bool IsOnlyDerivedChecked()
     {
@@ -160,7 +160,7 @@ public class PermissionItem : Permission, INotifyPropertyChanged
     }
 
     /// <summary>
-    /// åŒã˜æ¨©é™ã‹åˆ¤æ–­
+    /// 同じ権限か判断
     /// </summary>
     public bool IsSamePermission(PermissionItem that)
     {

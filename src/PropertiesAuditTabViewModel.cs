@@ -9,7 +9,7 @@ using Vanara.PInvoke;
 namespace home_file_manager;
 
 /// <summary>
-/// ãƒ—ãƒ­ãƒ‘ãƒ†ã‚£æ“ä½œå±¥æ­´ã‚¿ãƒ–ã®ãƒ¡ã‚¤ãƒ³ãƒ­ã‚¸ãƒƒã‚¯ã‚¯ãƒ©ã‚¹
+/// プロパティ操作履歴タブのメインロジッククラス
 /// </summary>
 public class PropertiesAuditTabViewModel : PropertiesTabViewModel, IIntRange
 {
@@ -19,22 +19,22 @@ public class PropertiesAuditTabViewModel : PropertiesTabViewModel, IIntRange
     private static readonly NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
 
     /// <summary>
-    /// 1ãƒšãƒ¼ã‚¸ã«è¡¨ç¤ºã™ã‚‹æœ€å¤§ä»¶æ•°
+    /// 1ページに表示する最大件数
     /// </summary>
     private static readonly int _ItemsPerPage = 50;
 
     /// <summary>
-    /// æœ€å°ãƒšãƒ¼ã‚¸
+    /// 最小ページ
     /// </summary>
     public int IntRangeMin { get => 1; }
 
     /// <summary>
-    /// æœ€å¤§ãƒšãƒ¼ã‚¸
+    /// 最大ページ
     /// </summary>
     public int IntRangeMax { get => Math.Max((_totalResults + _ItemsPerPage - 1) / _ItemsPerPage, 1); }
 
     /// <summary>
-    /// ã‚³ãƒ³ã‚¹ãƒˆãƒ©ã‚¯ã‚¿
+    /// コンストラクタ
     /// </summary>
     public PropertiesAuditTabViewModel()
     {
@@ -43,7 +43,7 @@ public class PropertiesAuditTabViewModel : PropertiesTabViewModel, IIntRange
     }
 
     /// <summary>
-    /// é–‹ã„ãŸã¨ãåˆæœŸå‡¦ç†
+    /// 開いたとき初期処理
     /// </summary>
     public override Task Initialize()
     {
@@ -51,7 +51,7 @@ public class PropertiesAuditTabViewModel : PropertiesTabViewModel, IIntRange
     }
 
     /// <summary>
-    /// ã‚¿ãƒ–é¸æŠžæ™‚å‡¦ç†
+    /// タブ選択時処理
     /// </summary>
     public override async Task OnSelected()
     {
@@ -65,7 +65,7 @@ public class PropertiesAuditTabViewModel : PropertiesTabViewModel, IIntRange
     }
 
     /// <summary>
-    /// å€¤ã‚’è¦ªã«åæ˜ ã™ã‚‹
+    /// 値を親に反映する
     /// </summary>
     public override Task<bool> OnApply()
     {
@@ -73,12 +73,12 @@ public class PropertiesAuditTabViewModel : PropertiesTabViewModel, IIntRange
     }
 
     /// <summary>
-    /// ç¾åœ¨ã®ãƒšãƒ¼ã‚¸
+    /// 現在のページ
     /// </summary>
     private int _page = 1;
 
     /// <summary>
-    /// ç¾åœ¨ã®ãƒšãƒ¼ã‚¸
+    /// 現在のページ
     /// </summary>
     public int Page
     {
@@ -94,12 +94,12 @@ public class PropertiesAuditTabViewModel : PropertiesTabViewModel, IIntRange
     }
 
     /// <summary>
-    /// ç·ãƒšãƒ¼ã‚¸
+    /// 総ページ
     /// </summary>
     private string _totalPages = string.Empty;
 
     /// <summary>
-    /// ç·ãƒšãƒ¼ã‚¸
+    /// 総ページ
     /// </summary>
     public string TotalPages
     {
@@ -115,17 +115,17 @@ public class PropertiesAuditTabViewModel : PropertiesTabViewModel, IIntRange
     }
 
     /// <summary>
-    /// æ“ä½œå±¥æ­´ãƒªã‚¹ãƒˆ
+    /// 操作履歴リスト
     /// </summary>
     public ObservableCollection<AuditItem> AuditItems { get; } = new ObservableCollection<AuditItem>();
 
     /// <summary>
-    /// ç·æ¤œç´¢ä»¶æ•°
+    /// 総検索件数
     /// </summary>
     private int _totalResults = 0;
 
     /// <summary>
-    /// ã‚¢ã‚¯ã‚»ã‚¹ãƒ­ã‚°ã‚’å–å¾—ã™ã‚‹
+    /// アクセスログを取得する
     /// </summary>
     private async Task Update(int page)
     {
@@ -160,7 +160,7 @@ public class PropertiesAuditTabViewModel : PropertiesTabViewModel, IIntRange
     }
 
     /// <summary>
-    /// ãƒšãƒ¼ã‚¸ã®è¿”å´å€¤ãŒç¯„å›²å†…ã‹åˆ¤æ–­
+    /// ページの返却値が範囲内か判断
     /// </summary>
     private bool CheckPageRange(int page)
     {
@@ -177,9 +177,9 @@ public class PropertiesAuditTabViewModel : PropertiesTabViewModel, IIntRange
         return true;
     }
 
-    #region ã‚³ãƒžãƒ³ãƒ‰
+    #region コマンド
     /// <summary>
-    /// ã‚³ãƒžãƒ³ãƒ‰ ã®åˆæœŸåŒ–
+    /// コマンド の初期化
     /// </summary>
     private void InitializeCommands()
     {

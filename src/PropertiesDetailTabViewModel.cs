@@ -14,7 +14,7 @@ using Vanara.PInvoke;
 namespace home_file_manager;
 
 /// <summary>
-/// ãƒ—ãƒ­ãƒ‘ãƒ†ã‚£è©³ç´°ã‚¿ãƒ–ã®ãƒ¡ã‚¤ãƒ³ãƒ­ã‚¸ãƒƒã‚¯ã‚¯ãƒ©ã‚¹
+/// プロパティ詳細タブのメインロジッククラス
 /// </summary>
 public class PropertiesDetailTabViewModel : PropertiesTabViewModel
 {
@@ -24,7 +24,7 @@ public class PropertiesDetailTabViewModel : PropertiesTabViewModel
     private static readonly NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
 
     /// <summary>
-    /// ã‚³ãƒ³ã‚¹ãƒˆãƒ©ã‚¯ã‚¿
+    /// コンストラクタ
     /// </summary>
     public PropertiesDetailTabViewModel()
     {
@@ -34,7 +34,7 @@ public class PropertiesDetailTabViewModel : PropertiesTabViewModel
     }
 
     /// <summary>
-    /// é–‹ã„ãŸã¨ãåˆæœŸå‡¦ç†
+    /// 開いたとき初期処理
     /// </summary>
     public override Task Initialize()
     {
@@ -77,7 +77,7 @@ public class PropertiesDetailTabViewModel : PropertiesTabViewModel
     }
 
     /// <summary>
-    /// ã‚¿ãƒ–é¸æŠžæ™‚å‡¦ç†
+    /// タブ選択時処理
     /// </summary>
     public override Task OnSelected()
     {
@@ -85,7 +85,7 @@ public class PropertiesDetailTabViewModel : PropertiesTabViewModel
     }
 
     /// <summary>
-    /// å€¤ã‚’è¦ªã«åæ˜ ã™ã‚‹
+    /// 値を親に反映する
     /// </summary>
     public override Task<bool> OnApply()
     {
@@ -134,7 +134,7 @@ public class PropertiesDetailTabViewModel : PropertiesTabViewModel
         }
     }
 
-    #region ã‚³ãƒžãƒ³ãƒ‰
+    #region コマンド
     #region LockCommand
     /// <summary>
     /// LockCommand
