@@ -38,7 +38,7 @@ namespace home_file_manager
         public static AppModel? Model { get; private set; }
 
         /// <summary>
-        /// スパークルレのアップデート用アプリキャストの URL を設定します。
+        /// スパークルのアップデート用アプリキャストの URL を設定します。
         /// </summary>
         /// <param name="appcastUrl">アプリキャストの URL。</param>
         public void SetAppcastUrl(string appcastUrl)

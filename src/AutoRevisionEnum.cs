@@ -1,7 +1,7 @@
 namespace home_file_manager {
 
     /// <summary>
-    /// The ehnumeration to define the modes of Auto Revision available.
+    /// The enumeration to define the modes of Auto Revision available.
     /// </summary>
     public enum AutoRevisionEnum {
         /// <summary>

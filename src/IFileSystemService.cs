@@ -5,8 +5,8 @@ using System.Windows;
 namespace home_file_manager {
 
     /// <summary>
-    /// The warpper interface of the service client of the file system of the server
-    /// to provide all the methods needed to operato file oparations.
+    /// The wrapper interface of the service client of the file system of the server
+    /// to provide all the methods needed to operate file operations.
     /// </summary>
     public interface IFileSystemService {
         /// <summary>
@@ -34,7 +34,7 @@ namespace home_file_manager {
             // other. Path helpers such as NormalizePath, GetParentPath and AppendSeparator are
             // synchronous and return strings, while item operations return tasks. Most of those
             // tasks yield a bool status, which callers must check. GetItem yields a string and
-            // SaveItem yields an int byte count, and ShowProperties takes a WPF Window plus a tab
+            // SaveItem yields an int status, and ShowProperties takes a WPF Window plus a tab
             // name. CopyItemEx and MoveItemEx take a full new path rather than a destination
             // folder, as their parameter names show. CleanUp returns nothing and takes no
             // arguments.
@@ -52,11 +52,11 @@ namespace home_file_manager {
         /// Normalizes the path.
         /// </summary>
         /// <param name="path">The path to be normalized.</param>
-        /// <returns>The normalized patah.</returns>
+        /// <returns>The normalized path.</returns>
         string NormalizePath(string path);
 
         /// <summary>
-        /// Gets the parent path of the givne path.
+        /// Gets the parent path of the given path.
         /// </summary>
         /// <param name="path">The path.</param>
         /// <returns>The parent path.</returns>
@@ -84,7 +84,7 @@ namespace home_file_manager {
         Task<bool> OpenItem(FileSystemItem item);
 
         /// <summary>
-        /// Opens the item of the servie with the given application.
+        /// Opens the item of the service with the given application.
         /// </summary>
         /// <param name="openWithItem">The application.</param>
         /// <param name="item">The item.</param>
@@ -103,7 +103,7 @@ namespace home_file_manager {
         /// </summary>
         /// <param name="item">The item.</param>
         /// <param name="path">The path.</param>
-        /// <returns>The byte length of the saved iteam.</returns>
+        /// <returns>The save status.</returns>
         Task<int> SaveItem(FileSystemItem item, string path);
 
         /// <summary>

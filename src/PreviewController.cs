@@ -148,7 +148,7 @@ namespace home_file_manager
             if (!c.IsHandleCreated) c.CreateControl(); // IsHandleCreated を保証
         }
 
-        /// <summary>クライアン矩形を取得</summary>
+        /// <summary>クライアント矩形を取得</summary>
         private RECT GetClientRect()
         {
             var size = _panel.ClientSize;

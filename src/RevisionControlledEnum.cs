@@ -1,7 +1,7 @@
 namespace home_file_manager {
 
     /// <summary>
-    /// The ehnumeration to define the modes of Revision Control available.
+    /// The enumeration to define the modes of Revision Control available.
     /// </summary>
     public enum RevisionControlledEnum {
         /// <summary>

@@ -1,7 +1,7 @@
 namespace home_file_manager {
 
     /// <summary>
-    /// The ehnumeration to define the modes of Revision Retention Limit Type available.
+    /// The enumeration to define the modes of Revision Retention Limit Type available.
     /// </summary>
     public enum RevisionRetentionLimitTypeEnum {
         /// <summary>

@@ -1,6 +1,6 @@
 namespace home_file_manager {
     /// <summary>
-    /// The ehnumeration to define the state of Share available.
+    /// The enumeration to define the state of Share available.
     /// </summary>
     public enum ShareStateEnum {
         /// <summary>
