@@ -380,7 +380,7 @@ public class FileSystemObserver
                 // Releases the lock when the state is not NotShared and at least 30 seconds have
                 // passed since NotShared was last detected, so short state changes do not release
                 // it.
-                if (this._token != null && this._shareState != ShareStateEnum.NotShared && DateTime.UtcNow - this._notSharedDetectedAtUtc > TimeSpan.FromSeconds(30))
+                if (this._shareState != ShareStateEnum.NotShared && DateTime.UtcNow - this._notSharedDetectedAtUtc > TimeSpan.FromSeconds(30))
                 {
                     // NOTE: ロック解除（他端末でファイルが開かれたなどのタイミング）
                     var oldToken = this._token;
